@@ -1,0 +1,24 @@
+/*
+ * Event data holding one ConnectivityLevel, set in the constructor and exposed read-only.
+ */
+using System;
+
+namespace DeviceLib.Events
+{
+    using Device;
+
+    public class ConnectionEventArgs : EventArgs
+    {
+        private ConnectivityLevel connectivityLevel;
+        
+        public ConnectionEventArgs(ConnectivityLevel connectivityLevel)
+        {
+            this.connectivityLevel = connectivityLevel;
+        }
+        
+        public ConnectivityLevel ConnectivityLevel
+        {
+            get { return this.connectivityLevel; }
+        }        
+    }
+}
