@@ -192,14 +192,31 @@ namespace XOSDK
         }
 
         /// <summary>
-        /// Default numbering gives INFO 0, COMMAND 1 and ISOLATION 2, which fit the byte page
+        /// Default numbering gives PAGE_TYPE_INFO 0, PAGE_TYPE_COMMAND 1 and PAGE_TYPE_ISOLATION 2, which fit the byte page
         /// arguments after a cast.
         /// </summary>
         public enum PageType
         {
-            INFO,
-            COMMAND,
-            ISOLATION
+            PAGE_TYPE_INFO,
+            PAGE_TYPE_COMMAND,
+            PAGE_TYPE_ISOLATION
+        }
+
+        /// <summary>
+        /// Search-event mask for VideoSearch: every event type.
+        /// </summary>
+        public enum CallbackEventType
+        {
+            CALLBACK_EVENT_TYPE_ALL = 0xFFFF
+        }
+
+        /// <summary>
+        /// Transport of a decoded video stream.
+        /// </summary>
+        public enum CONNECTION_TYPE
+        {
+            UDP,
+            TCP
         }
 
         /// <summary>

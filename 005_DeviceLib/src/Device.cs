@@ -54,7 +54,8 @@ namespace DeviceLib
             UNKNOWN,
             ONLINE,
             OFFLINE,
-            LAST
+            LAST,
+            FUNCTIONAL
         }
         public enum DeviceStatus
         {
@@ -63,7 +64,10 @@ namespace DeviceLib
             ACCOUNT_BLOCKED,
             DEVICE_OFFLINE,
             MAX_USERS,
-            UNKNOWN_DEVICE
+            UNKNOWN_DEVICE,
+            NOT_WARNING = EVERYTHING_OK,
+            OFFLINE = DEVICE_OFFLINE,
+            MAXIMUM_SEMAPHORE_EXCEEDED = MAX_USERS
         }
 
         #endregion Enumerations

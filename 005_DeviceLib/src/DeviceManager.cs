@@ -20,7 +20,7 @@ using UNVSDK;
 using MelraRia;
 using System.Net.Http;
 using Newtonsoft.Json;
-using DeviceLib.Common.EntrustedDeviceServerResponse;
+using static DeviceLib.Common.EntrustedDeviceServerResponse;
 using System.Net;
 using System.Runtime.InteropServices;
 using SASMSDK;

@@ -6,7 +6,7 @@
 using System;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using Device;
+using static DeviceLib.Device;
 
 namespace DeviceLib.Common
 {

@@ -5,7 +5,7 @@ using System;
 
 namespace DeviceLib.Events
 {
-    using Device;
+    using static DeviceLib.Device;
 
     public class ConnectionEventArgs : EventArgs
     {

@@ -22,7 +22,6 @@ namespace DeviceLib.FendatorSmart
 
     using SASMSDK;
 
-    using DeviceLib.Models;
     using DeviceLib.Events;
 
     /// <summary>

@@ -22,7 +22,6 @@ namespace DeviceLib.Uniview
 
     using DeviceLib.Common;
     using DeviceLib.Events;
-    using DeviceLib.Exceptions;
 
     public class UniviewDevice : Device
     {
