@@ -67,7 +67,8 @@ namespace DeviceLib
             UNKNOWN_DEVICE,
             NOT_WARNING = EVERYTHING_OK,
             OFFLINE = DEVICE_OFFLINE,
-            MAXIMUM_SEMAPHORE_EXCEEDED = MAX_USERS
+            MAXIMUM_SEMAPHORE_EXCEEDED = MAX_USERS,
+            MAXIMUM_CHANNEL_EXCEEDED = MAX_USERS
         }
 
         #endregion Enumerations

@@ -13,5 +13,6 @@ namespace Link.S3LoggerModule.Model.Enums {
         FENDATOR_PROVIEW,
         FENDATOR_URBAN_COUNT,
         FENDATOR_COUNT,
+        SDM,
     }
 }

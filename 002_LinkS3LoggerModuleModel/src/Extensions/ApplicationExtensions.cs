@@ -17,6 +17,7 @@ namespace Link.S3LoggerModule.Model.Extensions {
             {Application.FENDATOR_PROVIEW, "fendator-proview"},
             {Application.FENDATOR_URBAN_COUNT, "fendator-urban-count"},
             {Application.FENDATOR_COUNT, "fendator-count"},
+            {Application.SDM, "sdm"},
         };
 
         public static string GetString(this Application application) {

@@ -24,7 +24,6 @@ using DeviceLib;
 using TorraTra.Utils;
 using TorraTra.ViewModel.Periods;
 using SDM;
-using SDM.Metrics;
 using TorraTra.Properties;
 using Link.Licensing;
 using Link.Licensing.Model;
@@ -59,7 +58,7 @@ namespace TorraTra.ViewModel
         /// <summary>
         /// Due time and period of theResetArcServerTimer, so the first possible reset comes 15
         /// minutes after Init. Each tick still does nothing unless the server is enabled, uses the
-        /// ARC communication type, and the ResfreshARCServerConnection setting is on.
+        /// continuous communication type, and the ResfreshARCServerConnection setting is on.
         /// </summary>
         private readonly TimeSpan REFRESH_ARC_SERVER_PERIOD = TimeSpan.FromMinutes(15);
         /// <summary>
@@ -112,7 +111,7 @@ namespace TorraTra.ViewModel
 
         /// <summary>
         /// Created in the constructor. Init reads its LicenseKey for the logger, its AppKey and
-        /// SecretKey for the cloud login and EzvizConnect, and its CalviMex value when no server
+        /// SecretKey for the cloud login and EzvizConnect, and its CRATech value when no server
         /// configuration could be loaded.
         /// </summary>
         private LicensingViewModel theLicensingViewModel;
@@ -977,7 +976,7 @@ namespace TorraTra.ViewModel
 
             // There are three outcomes. A loaded or restored configuration is used, falling back
             // to a default server if it deserialised to null. An unreadable store gives a default
-            // ServerViewModel. Any other result builds the server from LicensingViewModel.CalviMex.
+            // ServerViewModel. Any other result builds the server from LicensingViewModel.CRATech.
             aLoadResult = LoadConfig(Globals.ENCRYPT_SERVER_CFG, Globals.SERVER_CFG, out ServerViewModel aServer);
             if (aLoadResult == ConfigLoadResult.Loaded
                 || aLoadResult == ConfigLoadResult.RestoredFromBackup)
@@ -990,16 +989,16 @@ namespace TorraTra.ViewModel
             }
             else
             {
-                server = new ServerViewModel(LicensingViewModel.CalviMex);
+                server = new ServerViewModel(LicensingViewModel.CRATech);
             }
 
             // Each tick checks the server state before acting, so enabling the server or switching
-            // it to ARC later takes effect without recreating the timer. The reset disconnects,
+            // it to continuous later takes effect without recreating the timer. The reset disconnects,
             // blocks its thread-pool thread for 2 s, then calls ReinitServer. With ticks 15
             // minutes apart, that sleep stays well inside the interval.
             theResetArcServerTimer = new Timer(delegate (object status)
             {
-                if(server.Enabled && server.ServerCommType == ServerViewModel.ServerCommTypes.ARC)
+                if(server.Enabled && server.ServerCommType == ServerCommType.Continuous)
                 {
                     if (Settings.Default.ResfreshARCServerConnection)
                     {

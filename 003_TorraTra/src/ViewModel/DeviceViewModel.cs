@@ -187,12 +187,10 @@ namespace TorraTra.ViewModel
             }
         }
 
-        public enum ConnectivityLevels
+        public static class ConnectivityLevels
         {
-            UNKNOWN,
-            ONLINE,
-            OFFLINE,
-            LAST
+            public const Device.ConnectivityLevel UNKNOWN = Device.ConnectivityLevel.UNKNOWN, ONLINE = Device.ConnectivityLevel.ONLINE,
+                OFFLINE = Device.ConnectivityLevel.OFFLINE, LAST = Device.ConnectivityLevel.LAST;
         };
         /// <summary>
         /// The ProtoMember numbers are the stored tags, and declaration order does not matter;
@@ -237,7 +235,7 @@ namespace TorraTra.ViewModel
         /// </summary>
         private bool theIsTryingToCreateDevice;
         private bool isArmed;
-        private ConnectivityLevels connectivityLevel;
+        private Device.ConnectivityLevel connectivityLevel;
         private DateTime theDeviceDate;
         private string theDeviceTime;
 
@@ -601,7 +599,7 @@ namespace TorraTra.ViewModel
         /// Every change to a level other than ONLINE stamps LastUpdateDatetime with the current
         /// local time, so that property shows when the device last left the online state.
         /// </summary>
-        public ConnectivityLevels ConnectivityLevel
+        public Device.ConnectivityLevel ConnectivityLevel
         {
             get { return connectivityLevel; }
             private set

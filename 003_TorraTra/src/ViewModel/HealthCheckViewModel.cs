@@ -95,11 +95,11 @@ namespace TorraTra.ViewModel
 
             // Uptime is the TimeSpan text from GetExecutionTime, and the timestamp uses a fixed
             // year-month-day hour:minute:second pattern.
-            HealthCheckData device = new HealthCheckData(GetExecutionTime(currentDateTime), currentDateTime.ToString("yyyy-MM-dd HH:mm:ss"), totalDevices,
+            HealthCheckData healthCheckData = new HealthCheckData(GetExecutionTime(currentDateTime), currentDateTime.ToString("yyyy-MM-dd HH:mm:ss"), totalDevices,
                 totalDevicesConnected, totalDevicesWarning, totalDevicesOffline, totalDevicesUnknown, memoryUsage, cpuUsage, 
                 licenseKey, appVersion, devicesManufacturers);
 
-            string jsonString = JsonSerializer.Serialize(device, new JsonSerializerOptions { WriteIndented = true });
+            string jsonString = JsonSerializer.Serialize(healthCheckData, new JsonSerializerOptions { WriteIndented = true });
             return jsonString;
         }
 

@@ -10,7 +10,6 @@
 using Link.Licensing;
 using Link.Licensing.Model.Exceptions;
 using Link.Licensing.Model.Models;
-using TorraTra.ExtensionMethods;
 using TorraTra.Properties;
 using System;
 using System.ComponentModel;

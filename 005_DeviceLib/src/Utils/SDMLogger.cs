@@ -16,6 +16,18 @@ namespace SDM
         Prod
     }
 
+    /// <summary>
+    /// Process-wide settings that a run gives through environment variables of the same name;
+    /// an unset one is null.
+    /// </summary>
+    public static class Global
+    {
+        public static string GetGlobalConfig(string aKey)
+        {
+            return Environment.GetEnvironmentVariable(aKey);
+        }
+    }
+
     public static class SDMLogger
     {
         private static readonly object theLock = new object();
@@ -36,6 +48,7 @@ namespace SDM
         public static void InfoStatus(string aSource, string aMessage) { Write("STATUS", aSource, aMessage); }
         public static void Warning(string aSource, string aMessage) { Write("WARNING", aSource, aMessage); }
         public static void Error(string aSource, string aMessage) { Write("ERROR", aSource, aMessage); }
+        public static void Error(string aSource, string aMessage, Exception anException) { Write("ERROR", aSource, aMessage + ": " + anException); }
 
         private static void Write(string aLevel, string aSource, string aMessage)
         {

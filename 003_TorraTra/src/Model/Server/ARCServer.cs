@@ -8,8 +8,6 @@
  */
 using Link.S3LoggerModule;
 using Link.S3LoggerModule.Extensions;
-using SyslogNet.Client;
-using SyslogNet.Client.Transport;
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;

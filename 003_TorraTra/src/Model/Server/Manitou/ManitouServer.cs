@@ -8,10 +8,8 @@
  * checker timer probes the server until it answers, then restores the mode kept in auxCommType.
  */
 extern alias SDM;
-using DeviceLib.Device;
-using DeviceLib.Event.Hik;
-using Link.S3.Utils;
-using TorraTra.Model.Event;
+using SDM::SDM;
+using static DeviceLib.Device;
 using TorraTra.Model.Server.Manitou.XML;
 using TorraTra.Properties;
 using System;
@@ -282,9 +280,9 @@ namespace TorraTra.Model.Server.Manitou
         }
 
         /// <summary>
-        /// Maps MINOR, MAJOR and CRITICAL to one warning-on signal and NORMAL to warning-off. Any
+        /// Maps WRONG_CREDENTIALS, ACCOUNT_BLOCKED and MAX_USERS to one warning-on signal and EVERYTHING_OK to warning-off. Any
         /// other status builds a packet but sends nothing, which isStatusChanged tracks. Example:
-        /// MAJOR sends EVCODE_DEVICE_WARN_ON, and a later NORMAL sends EVCODE_DEVICE_WARN_OFF.
+        /// ACCOUNT_BLOCKED sends EVCODE_DEVICE_WARN_ON, and a later EVERYTHING_OK sends EVCODE_DEVICE_WARN_OFF.
         /// </summary>
         public override async Task deviceStatusChange(string deviceID, DeviceStatus status, string alarmUniqueID = null)
         {
@@ -296,13 +294,13 @@ namespace TorraTra.Model.Server.Manitou
 
                 switch (status)
                 {
-                    case DeviceStatus.MINOR:
-                    case DeviceStatus.MAJOR:
-                    case DeviceStatus.CRITICAL:
+                    case DeviceStatus.WRONG_CREDENTIALS:
+                    case DeviceStatus.ACCOUNT_BLOCKED:
+                    case DeviceStatus.MAX_USERS:
                         messageModel.addSignal(new Signal(Signal.EVCODE_DEVICE_WARN_ON));
                         isStatusChanged = true;
                         break;
-                    case DeviceStatus.NORMAL:
+                    case DeviceStatus.EVERYTHING_OK:
                         messageModel.addSignal(new Signal(Signal.EVCODE_DEVICE_WARN_OFF));
                         isStatusChanged = true;
                         break;
@@ -315,7 +313,7 @@ namespace TorraTra.Model.Server.Manitou
         }
 
         /// <summary>
-        /// Only CONNECTED is reported as online. Every other ConnectivityLevel value is sent as
+        /// Only ONLINE is reported as online. Every other ConnectivityLevel value is sent as
         /// EVCODE_DEVICE_OFFLINE.
         /// </summary>
         public override async Task deviceOnlineStatusChange(string aDeviceID, ConnectivityLevel aConnectivityLevel, string alarmUniqueID = null)
@@ -325,7 +323,7 @@ namespace TorraTra.Model.Server.Manitou
                 var aMessageModel = new Packet(aDeviceID, GatewayID);
                 switch (aConnectivityLevel)
                 {
-                    case ConnectivityLevel.CONNECTED:
+                    case ConnectivityLevel.ONLINE:
                         aMessageModel.addSignal(new Signal(Signal.EVCODE_DEVICE_ONLINE));
                         break;
                     default:

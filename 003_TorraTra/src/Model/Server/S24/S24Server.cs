@@ -80,8 +80,8 @@ namespace TorraTra.Model.Server.S24
         }
 
         /// <summary>
-        /// Device-level events use channel -1 in the log. TAMPERING, FAULT and SABOTAGE all log
-        /// WARN_ON and GOOD logs WARN_OFF; any other status writes nothing.
+        /// Device-level events use channel -1 in the log. WRONG_CREDENTIALS, ACCOUNT_BLOCKED and
+        /// MAX_USERS all log WARN_ON and EVERYTHING_OK logs WARN_OFF; any other status writes nothing.
         /// </summary>
         public override async Task deviceStatusChange(string deviceID, DeviceLib.Device.DeviceStatus status, string alarmUniqueID = null)
         {
@@ -89,12 +89,12 @@ namespace TorraTra.Model.Server.S24
             {
                 switch (status)
                 {
-                    case DeviceLib.Device.DeviceStatus.TAMPERING:
-                    case DeviceLib.Device.DeviceStatus.FAULT:
-                    case DeviceLib.Device.DeviceStatus.SABOTAGE:
+                    case DeviceLib.Device.DeviceStatus.WRONG_CREDENTIALS:
+                    case DeviceLib.Device.DeviceStatus.ACCOUNT_BLOCKED:
+                    case DeviceLib.Device.DeviceStatus.MAX_USERS:
                         LogMessage(deviceID.ToString(), S24Server.EVCODE_DEVICE_WARN_ON, -1, SyslogEnabled, alarmUniqueID);
                         break;
-                    case DeviceLib.Device.DeviceStatus.GOOD:
+                    case DeviceLib.Device.DeviceStatus.EVERYTHING_OK:
                         LogMessage(deviceID.ToString(), S24Server.EVCODE_DEVICE_WARN_OFF, -1, SyslogEnabled, alarmUniqueID);
                         break;
                 }
@@ -189,7 +189,7 @@ namespace TorraTra.Model.Server.S24
                         // Only the stack trace is recorded, and processing goes on: the event is
                         // still logged with the intended destination name even though the copy
                         // failed.
-                        TorraTra.SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
+                        SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
                     }
 
                     if (change.Item2)
@@ -295,7 +295,7 @@ namespace TorraTra.Model.Server.S24
                     }
                     catch (IOException exc)
                     {
-                        TorraTra.SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
+                        SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
                     }
 
                     if (change.Item2)
@@ -344,7 +344,7 @@ namespace TorraTra.Model.Server.S24
                     }
                     catch (IOException exc)
                     {
-                        TorraTra.SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
+                        SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
                     }
 
                     LogMessage(deviceID.ToString(), S24Server.EVCODE_MOVEMENT_DETECTED_ON + " : VIDEO: " + destFilename, change.Item1, SyslogEnabled, alarmUniqueID);
@@ -395,7 +395,7 @@ namespace TorraTra.Model.Server.S24
                     }
                     catch (IOException exc)
                     {
-                        TorraTra.SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
+                        SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
                     }
 
                     LogMessage(deviceID.ToString(), S24Server.EVCODE_LINE_CROSSING + " : VIDEO: " + destFilename, change.Item1, SyslogEnabled, alarmUniqueID);
@@ -446,7 +446,7 @@ namespace TorraTra.Model.Server.S24
                     }
                     catch (IOException exc)
                     {
-                        TorraTra.SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
+                        SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
                     }
 
                     LogMessage(deviceID.ToString(), S24Server.EVCODE_EXIT_REGION + " : VIDEO: " + destFilename, change.Item1, SyslogEnabled, alarmUniqueID);
@@ -495,7 +495,7 @@ namespace TorraTra.Model.Server.S24
                     }
                     catch (IOException exc)
                     {
-                        TorraTra.SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
+                        SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
                     }
 
                     LogMessage(deviceID.ToString(), S24Server.EVCODE_ENTER_REGION + " : VIDEO: " + destFilename, change.Item1, SyslogEnabled, alarmUniqueID);
@@ -545,7 +545,7 @@ namespace TorraTra.Model.Server.S24
                     }
                     catch (IOException exc)
                     {
-                        TorraTra.SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
+                        SDM.SDMLogger.Error("CRA S24", exc.StackTrace);
                     }
 
                     // The channel written here is the attachment's Item1, not change.Item1, so
@@ -608,7 +608,7 @@ namespace TorraTra.Model.Server.S24
                 {
                     // Only the exception message is recorded, so a syslog failure never stops the
                     // handler after the local line has been written.
-                    TorraTra.SDM.SDMLogger.Error("CRA S24", exc1.Message);
+                    SDM.SDMLogger.Error("CRA S24", exc1.Message);
                 }
             }
         }

@@ -23,7 +23,7 @@ using System.IO;
 using System.Linq;
 
 // Third Party
-using DeviceLib.Device;
+using static DeviceLib.Device;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -244,7 +244,7 @@ namespace TorraTra.Model.Server.SBN
         static private Random EventIDGenerator = new Random();
 
         /// <summary>
-        /// Only Error, Disconnect, Fault and OK produce an event. For any other DeviceStatus the
+        /// Only WRONG_CREDENTIALS, ACCOUNT_BLOCKED, MAX_USERS and EVERYTHING_OK produce an event. For any other DeviceStatus the
         /// document stays empty and the flag prevents it from being sent.
         /// </summary>
         public override async Task deviceStatusChange(String deviceID, DeviceStatus status, string alarmUniqueID = null)
@@ -258,9 +258,9 @@ namespace TorraTra.Model.Server.SBN
                 Document aDocument = new Document();
                 switch (status)
                 {
-                    case DeviceStatus.Error:
-                    case DeviceStatus.Disconnect:
-                    case DeviceStatus.Fault:
+                    case DeviceStatus.WRONG_CREDENTIALS:
+                    case DeviceStatus.ACCOUNT_BLOCKED:
+                    case DeviceStatus.MAX_USERS:
                         {
                             // Status events pass "0" for both trailing fields. The alarm handlers
                             // below put the channel number in the first of these fields.
@@ -275,7 +275,7 @@ namespace TorraTra.Model.Server.SBN
                         }
                         break;
 
-                    case DeviceStatus.OK:
+                    case DeviceStatus.EVERYTHING_OK:
                         {
                             aDocument.addEvent(new XML.Event(
                                 aEventID,
@@ -297,7 +297,7 @@ namespace TorraTra.Model.Server.SBN
         }
 
         /// <summary>
-        /// Only ConnectivityLevel.Full is reported as online, and every other level becomes
+        /// Only ConnectivityLevel.ONLINE is reported as online, and every other level becomes
         /// EVCODE_DEVICE_OFFLINE. Unlike deviceStatusChange, this method sends a document whenever
         /// Enabled is true.
         /// </summary>
@@ -309,7 +309,7 @@ namespace TorraTra.Model.Server.SBN
                 UInt32 aEventID = this.SumOfGUIDCharacters(alarmUniqueID);
                 switch (connectivityLevel)
                 {
-                    case ConnectivityLevel.Full:
+                    case ConnectivityLevel.ONLINE:
                         {
                             aDocument.addEvent(new XML.Event(
                                 aEventID,

@@ -11,7 +11,7 @@
  */
 using System;
 using System.Collections.Generic;
-using DeviceLib.Device;
+using static DeviceLib.Device;
 using System.Xml.Linq;
 using System.Xml;
 using System.IO;
@@ -222,8 +222,8 @@ namespace TorraTra.Model.Server.VDM
 
         #region Notifications
         /// <summary>
-        /// Sends one device-warning event. Warning, Critical and Error all map to the same ON code,
-        /// and Ok maps to the OFF code.
+        /// Sends one device-warning event. WRONG_CREDENTIALS, ACCOUNT_BLOCKED and MAX_USERS all map to the
+        /// same ON code, and EVERYTHING_OK maps to the OFF code.
         /// </summary>
         public override async Task deviceStatusChange(string deviceID, 
                                                       DeviceLib.Device.DeviceStatus status, 
@@ -233,17 +233,17 @@ namespace TorraTra.Model.Server.VDM
             if (this.Enabled)
             {
                 EventMessage message = null;
-                // Example: status Critical gives EVCODE_DEVICE_WARN_ON and sets result, so the
-                // message is sent. Status Ok gives EVCODE_DEVICE_WARN_OFF.
+                // Example: status ACCOUNT_BLOCKED gives EVCODE_DEVICE_WARN_ON and sets result, so the
+                // message is sent. Status EVERYTHING_OK gives EVCODE_DEVICE_WARN_OFF.
                 switch (status)
                 {
-                    case (DeviceStatus.Warning):
-                    case (DeviceStatus.Critical):
-                    case (DeviceStatus.Error):
+                    case (DeviceStatus.WRONG_CREDENTIALS):
+                    case (DeviceStatus.ACCOUNT_BLOCKED):
+                    case (DeviceStatus.MAX_USERS):
                         message = new EventMessage(XML.Event.EVCODE_DEVICE_WARN_ON, deviceID);
                         result = true;
                         break;
-                    case (DeviceStatus.Ok):
+                    case (DeviceStatus.EVERYTHING_OK):
                         message = new EventMessage(XML.Event.EVCODE_DEVICE_WARN_OFF, deviceID);
                         result = true;
                         break;
@@ -262,7 +262,7 @@ namespace TorraTra.Model.Server.VDM
         }
 
         /// <summary>
-        /// Every connectivity level other than Online is reported as offline, so the server only
+        /// Every connectivity level other than ONLINE is reported as offline, so the server only
         /// ever sees two states.
         /// </summary>
         public override async Task deviceOnlineStatusChange(string aDeviceID, 
@@ -274,7 +274,7 @@ namespace TorraTra.Model.Server.VDM
                 EventMessage message = null;
                 switch (aConnectivityLevel)
                 {
-                    case ConnectivityLevel.Online:
+                    case ConnectivityLevel.ONLINE:
                         message = new EventMessage(XML.Event.EVCODE_DEVICE_ONLINE, aDeviceID);
                         break;
                     default:
