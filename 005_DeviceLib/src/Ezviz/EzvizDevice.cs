@@ -234,7 +234,15 @@ namespace DeviceLib.Ezviz
             int anId = System.Threading.Interlocked.Increment(ref this.theNextRecording);
             this.theRecordings[anId] = new FileStream(aFile, FileMode.Create, FileAccess.Write, FileShare.Read);
             this.theFinished[anId] = false;
-            MelraRia.MelraRia.OpenSDK_SetDataCallBack(Marshal.StringToHGlobalAnsi(this.SessionIdStr), this.theDataCallBack, anId.ToString());
+            IntPtr aSession = Marshal.StringToHGlobalAnsi(this.SessionIdStr);
+            try
+            {
+                MelraRia.MelraRia.OpenSDK_SetDataCallBack(aSession, this.theDataCallBack, anId.ToString());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(aSession);
+            }
             return anId;
         }
 
