@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DeviceLib;
+using ReceiverStub;
+using TorraTra.Model.Server;
+using TorraTra.Model.Server.Manitou;
+using TorraTra.Model.Server.S24;
+using TorraTra.Model.Server.SBN;
+using TorraTra.Model.Server.VDM;
+using Xunit;
+
+namespace TorraTra.Tests.TorraTra {
+    public class ServerTests {
+        public static async Task<bool> Eventually(Func<bool> aCondition, int aMilliseconds = 8000) {
+            for (int i = 0; i < aMilliseconds / 50 && !aCondition(); i++)
+                await Task.Delay(50);
+            return aCondition();
+        }
+
+        private static ARCServer Create(string aKind, XmlReceiver aReceiver) => aKind switch {
+            "Manitou" => new ManitouServer(aReceiver.Address, aReceiver.Port, 7, "T1"),
+            "SBN" => new SBNServer(aReceiver.Address, aReceiver.Port, 0, null, -1, true),
+            _ => new VDMServer(aReceiver.Address, aReceiver.Port, 0, null, -1, true),
+        };
+
+        [Theory]
+        [InlineData("Manitou", CommType.CONTINOUS)]
+        [InlineData("SBN", CommType.CONTINOUS)]
+        [InlineData("VDM", CommType.DISCONTINOUS)]
+        public async Task AlarmAndOnlineChangeReachTheReceiver(string aKind, CommType aMode) {
+            using var aReceiver = new XmlReceiver(0, aKind == "Manitou");
+            ARCServer aServer = Create(aKind, aReceiver);
+            try {
+                aServer.CommType = aMode;
+                Assert.True(aServer.Connected);
+                await aServer.handleAlarmEvent("cam7", new List<Tuple<int, bool, int>> { Tuple.Create(3, true, 0) });
+                await aServer.deviceOnlineStatusChange("cam7", Device.ConnectivityLevel.OFFLINE);
+                string[] aTexts = aReceiver.Received.Select(d => d.ToString()).ToArray();
+                Assert.Contains(aTexts, t => t.Contains("cam7") && t.Contains("ALRM_ON"));
+                Assert.Contains(aTexts, t => t.Contains("cam7") && t.Contains("OFFLINE"));
+                Assert.True(aServer.Connected);
+            } finally {
+                aServer.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task ContinuousLinkSendsKeepAlivesAndDisabledServerSendsNothing() {
+            using var aReceiver = XmlReceiver.Manitou();
+            var aServer = new ManitouServer(aReceiver.Address, aReceiver.Port, 7, "T1", -1, false);
+            try {
+                await aServer.handleAlarmEvent("cam7", new List<Tuple<int, bool, int>> { Tuple.Create(3, true, 0) });
+                Assert.Empty(aReceiver.Received);
+                aServer.Enabled = true;
+                aServer.CommType = CommType.CONTINOUS;
+                Assert.True(await Eventually(() => aReceiver.Messages("Heartbeat").Count > 0));
+            } finally {
+                aServer.Dispose();
+            }
+        }
+
+        [Theory]
+        [InlineData("Manitou")]
+        [InlineData("SBN")]
+        [InlineData("VDM")]
+        public void ReceiverDownMarksServerOffline(string aKind) {
+            var aReceiver = new XmlReceiver(0, aKind == "Manitou");
+            aReceiver.Dispose();
+            ARCServer aServer = Create(aKind, aReceiver);
+            try {
+                aServer.CommType = CommType.CONTINOUS;
+                Assert.False(aServer.Connected);
+                Assert.Equal(CommType.TIMEOUT, aServer.CommType);
+            } finally {
+                aServer.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task S24LogsLocallyAndSendsSyslog() {
+            using var aReceiver = new SyslogReceiver();
+            string aLogDir = Directory.CreateTempSubdirectory().FullName;
+            var aServer = new S24Server(aReceiver.Address, aReceiver.Port, 0, aLogDir, aLogDir, true);
+            try {
+                aServer.CommType = CommType.CONTINOUS;
+                Assert.True(aServer.Connected);
+                await aServer.handleAlarmEvent("cam7", new List<Tuple<int, bool, int>> { Tuple.Create(3, true, 0) }, "A17");
+                await aServer.deviceStatusChange("cam7", Device.DeviceStatus.WRONG_CREDENTIALS);
+                Assert.True(await Eventually(() => aReceiver.Received.Count == 2));
+                Assert.Contains(aReceiver.Received, m => m.Contains("3:ALRM_ON - Raw No: A17"));
+                Assert.Contains(aReceiver.Received, m => m.Contains("-1:WARN_ON"));
+                string[] aLines = File.ReadAllLines(aServer.LocalLogPath + DateTime.Now.ToString("yyyyMMdd") + "_sdm.log");
+                Assert.EndsWith(";cam7;3;ALRM_ON;A17", aLines[0]);
+                Assert.EndsWith(";cam7;-1;WARN_ON;", aLines[1]);
+            } finally {
+                aServer.Dispose();
+            }
+        }
+    }
+}

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using TorraTra.Utils;
+using TorraTra.ViewModel;
+using TorraTra.ViewModel.Periods;
+using Xunit;
+
+namespace TorraTra.Tests.TorraTra {
+    public class UtilsTests {
+        private static string TempFile(string aName) => Path.Combine(Directory.CreateTempSubdirectory().FullName, aName);
+
+        [Fact]
+        public void SecureConfigStoreLoadsRestoresAndReportsMissingOrUnreadable() {
+            string aPath = TempFile("enc_server.cfg");
+            Assert.Equal(ConfigLoadResult.Missing, SecureConfigStore.Load(aPath, out List<string> aValue));
+
+            SecureConfigStore.Save(aPath, new List<string> { "first" });
+            SecureConfigStore.Save(aPath, new List<string> { "second" });
+            Assert.Equal(ConfigLoadResult.Loaded, SecureConfigStore.Load(aPath, out aValue));
+            Assert.Equal(new[] { "second" }, aValue);
+
+            File.WriteAllBytes(aPath, Encoding.ASCII.GetBytes("garbage"));
+            Assert.Equal(ConfigLoadResult.RestoredFromBackup, SecureConfigStore.Load(aPath, out aValue));
+            Assert.Equal(new[] { "first" }, aValue);
+            Assert.True(File.Exists(aPath));
+
+            File.WriteAllBytes(aPath, new byte[0]);
+            File.WriteAllBytes(SecureConfigStore.BackupPathFor(aPath), new byte[0]);
+            Assert.Equal(ConfigLoadResult.Unreadable, SecureConfigStore.Load(aPath, out aValue));
+        }
+
+        [Fact]
+        public void FileEncrypterRoundTripsFilesAndBytes() {
+            string aPlain = TempFile("device.cfg"), aCipher = aPlain + ".enc", aBack = aPlain + ".dec";
+            byte[] aData = Encoding.UTF8.GetBytes("Grabador 1;10.0.0.1;8000");
+            File.WriteAllBytes(aPlain, aData);
+            FileEncrypter.EncryptFile(aPlain, aCipher, Globals.SHARED_KEY);
+            Assert.NotEqual(aData, File.ReadAllBytes(aCipher));
+            FileEncrypter.DecryptFile(aCipher, aBack, Globals.SHARED_KEY);
+            Assert.Equal(aData, File.ReadAllBytes(aBack));
+            Assert.Equal(aData, FileEncrypter.Decrypt(FileEncrypter.Encrypt(aData, Globals.SHARED_KEY), Globals.SHARED_KEY));
+        }
+
+        [Fact]
+        public void CsvImportReadsEachRowUntilABadOne() {
+            string aPath = TempFile("devices.csv");
+            File.WriteAllLines(aPath, new[] {
+                "Grabador 1;dev1;127.0.0.1;1;admin;secret;554;key1",
+                "Grabador 2;dev2;127.0.0.1;notaport;admin;secret;554;key2",
+            });
+            var aDevices = ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.CSV, aPath);
+            var aDevice = Assert.Single(aDevices);
+            Assert.Equal("dev1", aDevice.DeviceID);
+            Assert.Equal("<IMPORTED>", aDevice.Group);
+            Assert.Equal(554, aDevice.RTSPPort);
+        }
+
+        [Fact]
+        public void PeriodRulesValidateBuildAndCancel() {
+            var aPeriod = new PeriodViewModel(3, PeriodType.Daily);
+            aPeriod.Daily_hour = 23;
+            aPeriod.Daily_minutes = 59;
+            Assert.True(aPeriod.ValidateData());
+            Assert.Null(aPeriod[nameof(PeriodViewModel.Daily_hour)]);
+            aPeriod.BeginEdit();
+            aPeriod.Daily_hour = 24;
+            Assert.False(aPeriod.ValidateData());
+            Assert.NotNull(aPeriod[nameof(PeriodViewModel.Daily_hour)]);
+            aPeriod.CancelEdit();
+            Assert.Equal(23, aPeriod.Daily_hour);
+            Assert.IsType<Daily>(aPeriod.Period);
+            Assert.StartsWith("P3 - ", aPeriod.Description);
+
+            aPeriod.PeriodType = PeriodType.Weekly;
+            aPeriod.Weekly_minutes = 60;
+            Assert.False(aPeriod.ValidateData());
+            aPeriod.PeriodType = PeriodType.Hourly;
+            Assert.Equal(TimeSpan.FromHours(1), aPeriod.Period.DueTime);
+        }
+
+        [Fact]
+        public void DailyAndWeeklyDueTimesFallWithinOnePeriod() {
+            DateTime aSoon = DateTime.Now.AddMinutes(-1);
+            TimeSpan aDaily = new Daily(aSoon.Hour, aSoon.Minute).DueTime;
+            Assert.InRange(aDaily, TimeSpan.FromHours(23), TimeSpan.FromDays(1));
+            TimeSpan aWeekly = new Weekly(aSoon.DayOfWeek, aSoon.Hour, aSoon.Minute).DueTime;
+            Assert.InRange(aWeekly, TimeSpan.FromDays(6), TimeSpan.FromDays(7));
+            Assert.Equal(TimeSpan.FromMilliseconds(-1), new Never().DueTime);
+        }
+    }
+}
