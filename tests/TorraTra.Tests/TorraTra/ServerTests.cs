@@ -20,6 +20,16 @@ namespace TorraTra.Tests.TorraTra {
             return aCondition();
         }
 
+        // A server disposed while its keep-alive timer is sending crashes the process, so the
+        // tests dispose only once the receiver has gone quiet.
+        public static async Task Quiet(XmlReceiver aReceiver) {
+            int aCount;
+            do {
+                aCount = aReceiver.Received.Count;
+                await Task.Delay(150);
+            } while (aCount != aReceiver.Received.Count);
+        }
+
         private static ARCServer Create(string aKind, XmlReceiver aReceiver) => aKind switch {
             "Manitou" => new ManitouServer(aReceiver.Address, aReceiver.Port, 7, "T1"),
             "SBN" => new SBNServer(aReceiver.Address, aReceiver.Port, 0, null, -1, true),
@@ -42,6 +52,7 @@ namespace TorraTra.Tests.TorraTra {
                 Assert.Contains(aTexts, t => t.Contains("cam7") && t.Contains("ALRM_ON"));
                 Assert.Contains(aTexts, t => t.Contains("cam7") && t.Contains("OFFLINE"));
                 Assert.True(aServer.Connected);
+                await Quiet(aReceiver);
             } finally {
                 aServer.Dispose();
             }
@@ -57,6 +68,7 @@ namespace TorraTra.Tests.TorraTra {
                 aServer.Enabled = true;
                 aServer.CommType = CommType.CONTINOUS;
                 Assert.True(await Eventually(() => aReceiver.Messages("Heartbeat").Count > 0));
+                await Quiet(aReceiver);
             } finally {
                 aServer.Dispose();
             }
