@@ -3,17 +3,13 @@
  * when another instance already owns it, then calls the Globals migration routine before the
  * normal WPF startup opens the window named in the markup.
  */
-using TorraTra.ExtensionMethods;
 using TorraTra.Model;
 using TorraTra.Properties;
-using TorraTra.Services;
 using TorraTra.ViewModel;
-using TorraTra.Watchdog;
 using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using ServiceProvider = TorraTra.Utils.ServiceProvider;
 using Point = System.Drawing.Point;
 using Size = System.Windows.Size;
 using TorraTra.Utils;

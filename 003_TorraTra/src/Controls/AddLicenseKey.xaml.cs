@@ -55,7 +55,7 @@ namespace TorraTra.Controls
 
             // A valid result shows an information icon and closes the window, which raises
             // Window_Closed and so shuts the application down.
-            if (validationResult == (int)Globals.VerificationResult.Valid)
+            if (validationResult == (int)LicensingViewModel.ValidationExceptionResponse.VALID)
             {
                 MessageBox.Show(this, message, "TorraTra", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 Close();
@@ -71,37 +71,37 @@ namespace TorraTra.Controls
             // Error, Invalid and any value not listed below all map to the same error message.
             switch (result)
             {
-                case (int)Globals.VerificationResult.Valid:
+                case (int)LicensingViewModel.ValidationExceptionResponse.VALID:
                     return Properties.Resources.AddLicenseWindowValidMessage;
 
-                case (int)Globals.VerificationResult.Disabled:
+                case (int)LicensingViewModel.ValidationExceptionResponse.DISABLED_LICENSE:
                     return Properties.Resources.AddLicenseWindowDisabledMessage;
 
-                case (int)Globals.VerificationResult.Expired:
+                case (int)LicensingViewModel.ValidationExceptionResponse.EXPIRED_LICENSE:
                     return Properties.Resources.AddLicenseWindowExpiredMessage;
 
-                case (int)Globals.VerificationResult.Error:
+                case (int)LicensingViewModel.ValidationExceptionResponse.VALIDATION_ERROR:
                     return Properties.Resources.AddLicenseWindowErrorMessage;
 
-                case (int)Globals.VerificationResult.Invalid:
+                case (int)LicensingViewModel.ValidationExceptionResponse.TAMPERED_LICENSE:
                     return Properties.Resources.AddLicenseWindowErrorMessage;
 
-                case (int)Globals.VerificationResult.InvalidLicense:
+                case (int)LicensingViewModel.ValidationExceptionResponse.INVALID_LICENSE_NUMBER:
                     return Properties.Resources.AddLicenseWindowInvalidMessage;
 
-                case (int)Globals.VerificationResult.MaxActivations:
+                case (int)LicensingViewModel.ValidationExceptionResponse.LICENSE_ACTIVATIONS_LIMIT_REACHED:
                     return Properties.Resources.AddLicenseWindowMaxActivationsMessage;
 
-                case (int)Globals.VerificationResult.Server:
+                case (int)LicensingViewModel.ValidationExceptionResponse.VALIDATION_SERVER_EXCEPTION:
                     return Properties.Resources.AddLicenseWindowServerMessage;
 
-                case (int)Globals.VerificationResult.MissingLicenseKeyFile:
+                case (int)LicensingViewModel.ValidationExceptionResponse.MISSING_LICENSE_KEY:
                     return Properties.Resources.AddLicenseWindowKeyFileMessage;
 
-                case (int)Globals.VerificationResult.DateTampered:
+                case (int)LicensingViewModel.ValidationExceptionResponse.DATE_TAMPERED:
                     return Properties.Resources.AddLicenseWindowDateTampered;
 
-                case (int)Globals.VerificationResult.OnlineValidationDeadlineReached:
+                case (int)LicensingViewModel.ValidationExceptionResponse.ONLINE_VALIDATION_DEADLINE_REACHED:
                     return Properties.Resources.AddLicenseWindowOnlineValidationDeadlineReached;
 
                 default:

@@ -100,7 +100,7 @@ namespace TorraTra.Controls
             // model uninitialised, and the licence dialog path in licensingModelPropertyChanged
             // handles recovery.
             if (((DeviceMonitorViewModel)this.DataContext).LicensingViewModel
-                   .ValidateLicense(false) == ValidateResult.LicenseOK)
+                   .ValidateLicense(false) == (int)LicensingViewModel.ValidationExceptionResponse.VALID)
             {
                 ((DeviceMonitorViewModel)this.DataContext).Init();
             }
@@ -172,8 +172,8 @@ namespace TorraTra.Controls
         /// </summary>
         private void CreateIconTray(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.ContextMenu theLogsContextMenu = new System.Windows.Forms.ContextMenu();
-            System.Windows.Forms.MenuItem theExitMenuItem = new System.Windows.Forms.MenuItem();
+            System.Windows.Forms.ContextMenuStrip theLogsContextMenu = new System.Windows.Forms.ContextMenuStrip();
+            System.Windows.Forms.ToolStripMenuItem theExitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             // The pack URI reads the icon compiled into the application's resources, so no file on
             // disk is needed.
             Stream iconStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Img/Fendator_icon.ico")).Stream;
@@ -186,11 +186,10 @@ namespace TorraTra.Controls
                 Show();
                 WindowState = WindowState.Normal;
             };
-            theExitMenuItem.Index = 0;
             theExitMenuItem.Text = Properties .Resources.TrayIconExit;
             theExitMenuItem.Click += MenuItemExit_Click;
-            theLogsContextMenu.MenuItems.Add(theExitMenuItem);
-            theNotifyIcon.ContextMenu = theLogsContextMenu;
+            theLogsContextMenu.Items.Add(theExitMenuItem);
+            theNotifyIcon.ContextMenuStrip = theLogsContextMenu;
         }
 
         /// <summary>

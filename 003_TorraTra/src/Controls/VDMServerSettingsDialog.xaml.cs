@@ -11,7 +11,6 @@ using TorraTra.ViewModel;
 using TorraTra.Utils;
 using Link.S3LoggerModule;
 using Link.S3LoggerModule.Model;
-using System.Windows.Interactivity;
 using TorraTra.Properties;
 
 namespace TorraTra.Controls
