@@ -26,7 +26,7 @@ namespace TorraTra.Controls
         // click event
         private void GoToWeb(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start("http://www.vendor.example");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://www.vendor.example") { UseShellExecute = true });
         }
 
         // close window
