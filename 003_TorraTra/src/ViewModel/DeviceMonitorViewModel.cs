@@ -1130,6 +1130,8 @@ namespace TorraTra.ViewModel
             {
                 devices = new SynchronizedObservableCollection<DeviceViewModel>();
             }
+            // The window bound Periods and devices before Init set them, so every binding reads again.
+            OnPropertyChanged(string.Empty);
 
             // Runs synchronously on Init's thread. The session it may open is what
             // LoadEzvizDeviceList checks when StartupProgress reaches 100.

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using TorraTra.Utils;
 using TorraTra.ViewModel;
 using TorraTra.ViewModel.Periods;
@@ -11,6 +13,29 @@ using Xunit;
 namespace TorraTra.Tests.TorraTra {
     public class UtilsTests {
         private static string TempFile(string aName) => Path.Combine(Directory.CreateTempSubdirectory().FullName, aName);
+
+        /// <summary>Stands for the window's context: work sent to it runs with it as the current context.</summary>
+        private sealed class WindowContext : SynchronizationContext {
+            public override void Send(SendOrPostCallback d, object state) {
+                SynchronizationContext aPrevious = Current;
+                SetSynchronizationContext(this);
+                try { d(state); } finally { SetSynchronizationContext(aPrevious); }
+            }
+        }
+
+        [Fact]
+        public async Task DeviceListAnnouncesAChangeFromAnotherThreadOnTheContextThatCreatedIt() {
+            var aWindow = new WindowContext();
+            SynchronizationContext aPrevious = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(aWindow);
+            var aDevices = new SynchronizedObservableCollection<string>();
+            SynchronizationContext.SetSynchronizationContext(aPrevious);
+            var aSeenOn = new List<SynchronizationContext>();
+            aDevices.CollectionChanged += (s, e) => aSeenOn.Add(SynchronizationContext.Current);
+            await Task.Run(() => aDevices.Add("Grabador"));
+            Assert.Equal(new[] { aWindow }, aSeenOn);
+            Assert.Equal(new[] { "Grabador" }, aDevices);
+        }
 
         [Fact]
         public void SecureConfigStoreLoadsRestoresAndReportsMissingOrUnreadable() {
