@@ -52,6 +52,13 @@ namespace TorraTra.Controls
                 this.Close();
         }
 
+        // The save button follows CommitServerSettingsEditCommand, so it stays disabled while
+        // ValidateData fails.
+        private void commitServerSettings_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = DataContext is DeviceMonitorViewModel aViewModel && aViewModel.CommitServerSettingsEditCommand.CanExecute(null);
+        }
+
         private void closeDialog(object sender, RoutedEventArgs e)
         {
             this.Close();

@@ -266,12 +266,12 @@ namespace TorraTra.ViewModel
       set
       {
         // The value is stored as given, so setting an empty string makes the getter report the
-        // fallback folder again. For the S24 type the change is also pushed to theArcServer, which
-        // must exist at that moment.
+        // fallback folder again. For the S24 type the change is also pushed to theArcServer when
+        // one exists.
         if (serverSettings.localRecPath != value)
         {
           serverSettings.localRecPath = value;
-          if (ServerType.S24 == SelectedServer)
+          if (ServerType.S24 == SelectedServer && theArcServer != null)
           {
             theArcServer.LocalRecordingPath = serverSettings.localRecPath;            
           }
@@ -310,7 +310,7 @@ namespace TorraTra.ViewModel
           serverSettings.localLogPath = value;
           // Only the S24 type receives the new log path while running. ReinitServer passes the
           // paths into the constructor only for the S24 and Standalone types.
-          if (ServerType.S24 == SelectedServer)
+          if (ServerType.S24 == SelectedServer && theArcServer != null)
           {
             theArcServer.LocalLogPath = serverSettings.localLogPath;
           }
