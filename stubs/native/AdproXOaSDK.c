@@ -193,9 +193,11 @@ int ExecuteCommand(unsigned char inst, const char *cmd, unsigned int cmdLen, cha
 }
 
 typedef struct { unsigned char year, month, day, hour, min, sec; } search_time;
+/* XOSDKCS.SSearchCrit, 24 bytes, passed by value. */
+typedef struct { long long cam_mask; unsigned short event1, event2, event3, event4; int locked_only; } search_crit;
 
 /* One clip covers everything recorded so far, so a search that ends before now finds it. */
-int VideoSearch(unsigned char inst, search_time from, search_time to, const void *crit, void *results, unsigned int *count)
+int VideoSearch(unsigned char inst, search_time from, search_time to, search_crit crit, void *results, unsigned int *count)
 {
     struct tm t = {0};
     (void)from; (void)crit; (void)results;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -60,6 +61,24 @@ namespace TorraTra.Tests.TorraTra {
             Assert.False(aDevice.IsArmed);
             await Quiet(aReceiver);
             aServer.DisconnectArcServer();
+        }
+
+        [Fact]
+        public async Task BritelioAlarmDownloadsTheClipOfItsSelectedChannel() {
+            // The program takes a Britelio recorder's own arm state, so the recorder is armed first.
+            Device aRecorder = DeviceManager.CreateDevice(Stand.Host, Stand.BritelioPort, "1", "brit", 554);
+            Assert.True(aRecorder.Arm());
+            aRecorder.Disconnect();
+            var aDevice = new DeviceViewModel("Grabador", "dev5", Stand.Host, Stand.BritelioPort, "1", "brit", "Grupo", "",
+                new PeriodViewModel(0, PeriodType.Always), 554, "");
+            Assert.True(await Eventually(() => aDevice.ConnectivityLevel == Device.ConnectivityLevel.ONLINE && aDevice.IsArmed));
+            var aClips = new List<Tuple<int, string>>();
+            aDevice.AlarmEvent += (s, e, id) => { lock (aClips) aClips.AddRange(e.VideoAttachments ?? new List<Tuple<int, string>>()); };
+            aDevice.VideoMatrix.Items[0].ChannelsSelected[1] = true;
+            Stand.StubXO_SetPageBit(2576, 1);
+            // The recorder holds the clip once its end, 10 s after the alarm, has passed.
+            Assert.True(await Eventually(() => { lock (aClips) return aClips.Any(c => c.Item1 == 1); }, 60000));
+            aDevice.DestroyDevice();
         }
 
         [Fact]
