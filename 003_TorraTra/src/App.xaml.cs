@@ -36,6 +36,7 @@ namespace TorraTra
             if (!aNotRunning)
             {
                 Application.Current.Shutdown();
+                return;
             }
 
             Utils.Globals.MigrateForOldVersions();

@@ -17,8 +17,8 @@ namespace TorraTra.Controls
     public partial class ImportExportDialog : Window
     {
         /// <summary>
-        /// These are compared exactly, without the dot and case-sensitively, against the text after
-        /// the path's last dot.
+        /// These are compared without the dot, in lower case, against the text after the path's
+        /// last dot.
         /// </summary>
         private const string EXT_SDM = "sdm";
         private const string EXT_CSV = "csv";
@@ -76,7 +76,14 @@ namespace TorraTra.Controls
             {
                 this.Dispatcher.Invoke(() =>
                 {
-                    ImportExportManager.DeviceListToSdmFile(((DeviceMonitorViewModel)DataContext).OutputFilePath);
+                    try
+                    {
+                        ImportExportManager.DeviceListToSdmFile(((DeviceMonitorViewModel)DataContext).OutputFilePath);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, Globals.PRODUCT_NAME, MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 });
             });
             Close();
@@ -88,10 +95,10 @@ namespace TorraTra.Controls
             // LastIndexOf returns -1, so the whole path is used.
             string fileType = ((DeviceMonitorViewModel)DataContext).ImputFilePath.Substring(((DeviceMonitorViewModel)DataContext).ImputFilePath.LastIndexOf('.') + 1);
             
-            // SDM is the fallback: an extension matching neither constant, such as "CSV" in
-            // capitals, is read as an SDM file.
+            // SDM is the fallback: an extension matching neither constant in any case is read as
+            // an SDM file.
             ImportExportManager.FILETYPE enumFileType = ImportExportManager.FILETYPE.SDM;
-            switch (fileType)
+            switch (fileType.ToLowerInvariant())
             {
                 case EXT_CSV:
                     enumFileType = ImportExportManager.FILETYPE.CSV;
@@ -103,10 +110,17 @@ namespace TorraTra.Controls
             }
 
             // Unlike export, import runs synchronously here, and the window closes only after the
-            // devices have been added.
-            var importedDeviceList = ImportExportManager.FileToDeviceList(enumFileType, ((DeviceMonitorViewModel)DataContext).ImputFilePath);
+            // devices have been added, or after a file that cannot be read has been reported.
+            try
+            {
+                var importedDeviceList = ImportExportManager.FileToDeviceList(enumFileType, ((DeviceMonitorViewModel)DataContext).ImputFilePath);
 
-            ((DeviceMonitorViewModel)DataContext).AddImportedDeviceList(importedDeviceList);
+                ((DeviceMonitorViewModel)DataContext).AddImportedDeviceList(importedDeviceList);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, Globals.PRODUCT_NAME, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             
             Close();
         }
@@ -131,7 +145,14 @@ namespace TorraTra.Controls
             {
                 this.Dispatcher.Invoke(() =>
                 {
-                    ((DeviceMonitorViewModel)DataContext).ImportFromSmartPSS();
+                    try
+                    {
+                        ((DeviceMonitorViewModel)DataContext).ImportFromSmartPSS();
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, Globals.PRODUCT_NAME, MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 });
             });
             Close();

@@ -15,6 +15,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
@@ -364,8 +365,10 @@ namespace TorraTra.Controls
 
         private void CommitEditDevice_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            // Assume false
+            // Assume false, also while XAML loading queries it before lbDevices is assigned
             e.CanExecute = false;
+            if (lbDevices == null)
+                return;
             IEditableCollectionView theItems = lbDevices.Items;
             DeviceViewModel theCurItem = lbDevices.Items.CurrentItem as DeviceViewModel;
             if ((theCurItem != null) && (theItems.IsEditingItem))
@@ -401,10 +404,10 @@ namespace TorraTra.Controls
 
         private void CancelEditDevice_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            IEditableCollectionView theItems = lbDevices.Items;
             // Cancel is available for as long as any edit is open, even when the cancel handler
-            // would then do nothing because the edited item is not current.
-            e.CanExecute = theItems.IsEditingItem;
+            // would then do nothing because the edited item is not current; never before lbDevices
+            // is assigned.
+            e.CanExecute = lbDevices != null && ((IEditableCollectionView)lbDevices.Items).IsEditingItem;
         }
 
         private void DeleteDevice_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -512,8 +515,7 @@ namespace TorraTra.Controls
         /// <summary>
         /// When the selected device changes, rebuilds the video-matrix grid: one fixed header
         /// column plus one checkbox column per channel name. The rebuild is skipped when the column
-        /// count already matches. For example, 4 channel names need 5 columns, so a grid that
-        /// already has 5 columns is kept as is, even if the names differ.
+        /// headers already hold the same channel names in the same order.
         /// </summary>
         private void viewModelPropertyChanged(object sender, PropertyChangedEventArgs args)
         {
@@ -521,11 +523,11 @@ namespace TorraTra.Controls
             {
                 DeviceMonitorViewModel theSelf = (DeviceMonitorViewModel)this.DataContext;
                 GridView theGridView = (GridView)lvVideoMatrix.View;
-                if ((theSelf.SelectedDevice != null) && (theSelf.SelectedDevice.VideoMatrix != null) && (theSelf.SelectedDevice.VideoMatrix.ChannelNames.Count != (theGridView.Columns.Count - 1)))
+                if ((theSelf.SelectedDevice != null) && (theSelf.SelectedDevice.VideoMatrix != null) && !theSelf.SelectedDevice.VideoMatrix.ChannelNames.SequenceEqual(theGridView.Columns.Skip(1).Select(c => c.Header as string)))
                 {
                     theGridView.Columns.Clear();
-                    // The first column is the fixed header column. This is why the count check
-                    // above subtracts one.
+                    // The first column is the fixed header column. This is why the check above
+                    // skips one.
                     theGridView.Columns.Add(new GridViewColumn() { Width = 75, CellTemplate = (DataTemplate)FindResource("videoMatrixHeaderColumnTemplate") });
                     int theCount = 0;
                     foreach (string theChannelName in theSelf.SelectedDevice.VideoMatrix.ChannelNames)

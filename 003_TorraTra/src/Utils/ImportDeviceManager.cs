@@ -39,9 +39,9 @@ namespace TorraTra.Utils
                     try
                     {
                         xmlDoc.Load(aCurrentFile);
-                        XmlTextReader xmlTrRader = new(aCurrentFile);
+                        using XmlTextReader xmlTrRader = new(aCurrentFile);
                         xmlTrRader.XmlResolver = null;
-                        if (aCurrentFile.Contains("xml"))
+                        if (aCurrentFile.Contains("xml", StringComparison.OrdinalIgnoreCase))
                         {
                             while (xmlTrRader.Read())
                             {

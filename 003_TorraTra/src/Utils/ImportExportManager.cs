@@ -22,12 +22,13 @@ namespace TorraTra.Utils
         {
             try
             {
-                using ZipArchive? archive = ZipFile.Open(aPath, ZipArchiveMode.Create);
+                using ZipArchive? archive = new(File.Create(aPath), ZipArchiveMode.Create);
                 archive.CreateEntryFromFile(string.Format("{0}\\{1}", DEV_FILE_PATH, ENCRYPT_DEV_FILE_NAME), ENCRYPT_DEV_FILE_NAME);
             }
             catch (Exception ex)
             {
                 SDM.SDMLogger.Error("ImportExportManager", ex.StackTrace);
+                throw;
             }
         }
         public static SynchronizedObservableCollection<DeviceViewModel> FileToDeviceList(FILETYPE aFiletype, string aPath)
@@ -51,6 +52,7 @@ namespace TorraTra.Utils
             catch (Exception ex)
             {
                 SDM.SDMLogger.Error("ImportExportManager", ex.StackTrace);
+                throw;
             }
             return result;
         }
@@ -106,6 +108,7 @@ namespace TorraTra.Utils
             }
             catch (Exception)
             {
+                throw;
             }
             return devicesList;
         }

@@ -270,6 +270,7 @@ namespace TorraTra.ViewModel
 
                     OnPropertyChanged("SelectedDevice");
                     DeleteDeviceCommand.RaiseCanExecuteChanged();
+                    SaveDeviceConfigCommand.RaiseCanExecuteChanged();
                 }
             }
         }
@@ -712,9 +713,8 @@ namespace TorraTra.ViewModel
             string aFriendlyName = theNewDevFriendlyName;
             string aDeviceID = theNewDevDeviceID;
             string anIPAddr = theNewDevIPAddr;
-            // Int32.Parse runs on the calling thread. A non-numeric port or RTSP port throws
-            // FormatException here, before any device is created and before the form is cleared;
-            // NewDevice_CanExecute only checks that the text is not empty.
+            // Int32.Parse runs on the calling thread. NewDevice_CanExecute only enables the command
+            // for a numeric port and RTSP port, so neither throws here.
             int aPort = Int32.Parse(theNewDevPort);
             int aRtspPort = Int32.Parse(theNewDevRtspPort);
             string aUsername = theNewDevUsername;
@@ -726,13 +726,20 @@ namespace TorraTra.ViewModel
 
             // Creating the device, subscribing the server to its events, adding it to the list and
             // saving all happen on a background thread. The form below is cleared without waiting
-            // for the outcome.
+            // for the outcome; a failure is logged.
             Task.Run(() =>
             {
-                DeviceViewModel aNewDevice = new DeviceViewModel(aFriendlyName, aDeviceID, anIPAddr, aPort, aUsername, aPassword, aGroup, aNotes, aPeriod, aRtspPort, aSecretKey);
-                server.SubscribeToEvents(aNewDevice);
-                devices.Add(aNewDevice);
-                SaveDeviceConfig();
+                try
+                {
+                    DeviceViewModel aNewDevice = new DeviceViewModel(aFriendlyName, aDeviceID, anIPAddr, aPort, aUsername, aPassword, aGroup, aNotes, aPeriod, aRtspPort, aSecretKey);
+                    server.SubscribeToEvents(aNewDevice);
+                    devices.Add(aNewDevice);
+                    SaveDeviceConfig();
+                }
+                catch (Exception e)
+                {
+                    SDMLogger.Error("DeviceMonitorViewModel", e.StackTrace);
+                }
             });
             NewDev_FriendlyName = null;
             NewDev_DeviceID = null;
@@ -749,17 +756,18 @@ namespace TorraTra.ViewModel
             NewDev_Period = thePeriod0;
         }
         /// <summary>
-        /// Secret key, group and notes are optional; every other form field must be non-empty.
+        /// Secret key, group and notes are optional; every other form field must be non-empty, and
+        /// the port and RTSP port must be numbers.
         /// </summary>
         private bool NewDevice_CanExecute()
         {
             return !string.IsNullOrEmpty(theNewDevFriendlyName) &&
                    !string.IsNullOrEmpty(theNewDevDeviceID) &&
                    !string.IsNullOrEmpty(theNewDevIPAddr) &&
-                   !string.IsNullOrEmpty(theNewDevPort) &&
+                   int.TryParse(theNewDevPort, out _) &&
                    !string.IsNullOrEmpty(theNewDevUsername) &&
                    !string.IsNullOrEmpty(theNewDevPassword) &&
-                   !string.IsNullOrEmpty(theNewDevRtspPort);
+                   int.TryParse(theNewDevRtspPort, out _);
         }
 
         public DelegateCommand DeleteDeviceCommand { get; private set; }
@@ -783,11 +791,12 @@ namespace TorraTra.ViewModel
         {
             // Subscribes the server before rebuilding, the same order used by the other connect
             // paths in this class. The configuration is saved once the rebuild returns, all on a
-            // background thread.
+            // background thread, for the device selected when the command ran.
+            DeviceViewModel aDevice = selectedDevice;
             Task.Run(() =>
             {
-                server.SubscribeToEvents(selectedDevice);
-                selectedDevice.BuildDevice(false);
+                server.SubscribeToEvents(aDevice);
+                aDevice.BuildDevice(false);
                 SaveDeviceConfig();
             });
         }
@@ -815,11 +824,12 @@ namespace TorraTra.ViewModel
         {
             // Runs in the reverse order of reconnect: the device is destroyed first, then the
             // server's subscription is removed, and the configuration is saved on the same
-            // background thread.
+            // background thread, for the device selected when the command ran.
+            DeviceViewModel aDevice = selectedDevice;
             Task.Run(() =>
             {
-                selectedDevice.DestroyDevice(true);
-                server.UnsubscribeToEvents(selectedDevice);
+                aDevice.DestroyDevice(true);
+                server.UnsubscribeToEvents(aDevice);
                 SaveDeviceConfig();
             });
         }
@@ -838,19 +848,20 @@ namespace TorraTra.ViewModel
 
         // Adding a new functionality to save the changes done on the selected device.  
         public DelegateCommand SaveDeviceConfigCommand { get; private set; }
-        private void SaveDeviceConfig_Execute()
+        private async void SaveDeviceConfig_Execute()
         {
             // For devices whose Vendor does not start with "e", the device is torn down,
-            // unsubscribed, resubscribed and rebuilt, which re-creates its connection with the
-            // current settings. Devices with an "e" vendor are only saved. Everything here runs
-            // synchronously on the calling thread.
-            if (!selectedDevice.Vendor.StartsWith("e", StringComparison.CurrentCultureIgnoreCase))
+            // unsubscribed, resubscribed two seconds later and rebuilt, which re-creates its
+            // connection with the current settings. Devices with an "e" vendor are only saved.
+            // Everything here runs on the calling thread, for the device selected when it began.
+            DeviceViewModel aDevice = selectedDevice;
+            if (!aDevice.Vendor.StartsWith("e", StringComparison.CurrentCultureIgnoreCase))
             {
-                selectedDevice.DestroyDevice(true);
-                server.UnsubscribeToEvents(selectedDevice);
-                Task.Delay(2000);
-                server.SubscribeToEvents(selectedDevice);
-                selectedDevice.BuildDevice(false);
+                aDevice.DestroyDevice(true);
+                server.UnsubscribeToEvents(aDevice);
+                await Task.Delay(2000);
+                server.SubscribeToEvents(aDevice);
+                aDevice.BuildDevice(false);
             }
             SaveDeviceConfig();
         }
@@ -938,7 +949,7 @@ namespace TorraTra.ViewModel
             DeleteDeviceCommand = new DelegateCommand(DeleteDevice_Execute, DeleteDevice_CanExecute);
             ReconnectDeviceCommand = new DelegateCommand(ReconnectDeviceCommand_Execute, ReconnectDeviceCommand_CanExecute);
             DisconnectDeviceCommand = new DelegateCommand(DisconnectDeviceCommand_Execute, DisconnectDeviceCommand_CanExecute);
-            SaveDeviceConfigCommand = new DelegateCommand(SaveDeviceConfig_Execute);
+            SaveDeviceConfigCommand = new DelegateCommand(SaveDeviceConfig_Execute, DeleteDevice_CanExecute);
             EditPeriodSettingsCommand = new DelegateCommand(EditPeriodSettingsCommand_Execute);
             CommitPeriodSettingsEditCommand = new DelegateCommand(CommitPeriodSettingsEditCommand_Execute, CommitPeriodSettingsEditCommand_CanExecute);
             CancelPeriodSettingsEditCommand = new DelegateCommand(CancelPeriodSettingsEditCommand_Execute);
@@ -1161,15 +1172,14 @@ namespace TorraTra.ViewModel
             });
             // Runs first 90 s after Init, then every four hours. A JSON health report of all
             // devices is built with one timestamp, written to a file together with that same
-            // timestamp, and sent by SendLogToS3. Only the writing and sending are inside the try,
-            // so an exception from GenerateJSON is not handled by this callback.
+            // timestamp, and sent by SendLogToS3. A failure in any of the three is caught here.
             theHealthcheckTimer = new Timer(async delegate (object status)
             {
               
                 DateTime aDateTime = DateTime.Now.ToLocalTime();
-                string aHealthCheckStr = theHealthCheckViewModel.GenerateJSON(devices, aDateTime, theLicensingViewModel.LicenseKey);
                 try
                 {
+                    string aHealthCheckStr = theHealthCheckViewModel.GenerateJSON(devices, aDateTime, theLicensingViewModel.LicenseKey);
                     theHealthCheckViewModel.CreateJSONFile(aHealthCheckStr, aDateTime);
                     theHealthCheckViewModel.SendLogToS3();
                 }
@@ -1229,13 +1239,15 @@ namespace TorraTra.ViewModel
         /// fixed imported-group label, and a new Always period with ID 0. The list size is recorded
         /// first so only the new entries are subscribed: with 10 existing devices and 4 imported,
         /// indexes 10 to 13 are subscribed. The devices are not reinitialised here; the
-        /// configuration is saved and the number of imported entries is returned.
+        /// configuration is saved and the number of imported entries is returned. A file that
+        /// cannot be read throws InvalidDataException before any device is added.
         /// </summary>
         public int ImportFromSmartPSS()
         {
             ImportDeviceManager importManager = new ImportDeviceManager();
             List<DeviceEntity> devicesList = new List<DeviceEntity>();
-            importManager.GetDevicesToImport(ImputFilePSSPath, ref devicesList);
+            if (!importManager.GetDevicesToImport(ImputFilePSSPath, ref devicesList))
+                throw new InvalidDataException(ImputFilePSSPath);
 
             int size = devices.Count;
 
@@ -1356,9 +1368,10 @@ namespace TorraTra.ViewModel
 
         /// <summary>
         /// Shared by ReconnectAllUnknownDevices and the reconnect timer. While one pass holds the
-        /// flag, a request from the other is skipped rather than queued.
+        /// flag, a request from the other is skipped rather than queued. It is 1 while a pass runs,
+        /// and taken with Interlocked so two requests at once cannot both start a pass.
         /// </summary>
-        private bool theIsReconnectWithUnknownDevices;
+        private int theIsReconnectWithUnknownDevices;
         /// <summary>
         /// Returns immediately. The pass runs on a background task and is dropped silently if one
         /// is already running. It rebuilds, one device at a time, each device whose Vendor does not
@@ -1371,10 +1384,9 @@ namespace TorraTra.ViewModel
             SDMLogger.Info("DeviceMonitorViewModel", "RECONNECT MANUALLY");
             Task.Run(() =>
             {
-                if (!theIsReconnectWithUnknownDevices)
+                if (Interlocked.CompareExchange(ref theIsReconnectWithUnknownDevices, 1, 0) == 0)
                 {
                     SDMLogger.Info("DeviceMonitorViewModel", string.Format("STARTED ReconnectAllUnknownDevices AT {0}", System.DateTime.Now));
-                    theIsReconnectWithUnknownDevices = true;
                     foreach (DeviceViewModel aDevice in devices)
                     {
                         try
@@ -1392,7 +1404,7 @@ namespace TorraTra.ViewModel
                             SDMLogger.Error("DeviceMonitorViewModel", e.StackTrace);
                         }
                     }
-                    theIsReconnectWithUnknownDevices = false;
+                    theIsReconnectWithUnknownDevices = 0;
                     SDMLogger.Info("DeviceMonitorViewModel", string.Format("ENDED ReconnectAllUnknownDevices AT {0}", System.DateTime.Now));
                 }
             });
@@ -1457,10 +1469,9 @@ namespace TorraTra.ViewModel
             TimeSpan aPeriod = TimeSpan.FromMinutes(30);
             theReconnectUnknownDevicesTimer = new Timer(delegate
             {
-                if (!theIsReconnectWithUnknownDevices)
+                if (Interlocked.CompareExchange(ref theIsReconnectWithUnknownDevices, 1, 0) == 0)
                 {
                     SDMLogger.Info("DeviceMonitorViewModel", string.Format("STARTED ReconnectUnknownDevicesTimer AT {0}", System.DateTime.Now));
-                    theIsReconnectWithUnknownDevices = true;
                     foreach (DeviceViewModel aDevice in devices)
                     {
                         try
@@ -1478,7 +1489,7 @@ namespace TorraTra.ViewModel
                             SDMLogger.Error("DeviceMonitorViewModel", e.StackTrace);
                         }
                     }
-                    theIsReconnectWithUnknownDevices = false;
+                    theIsReconnectWithUnknownDevices = 0;
                     SDMLogger.Info("DeviceMonitorViewModel", string.Format("ENDED ReconnectUnknownDevicesTimer AT {0}", System.DateTime.Now));
                 }             
             }, null, aPeriod, aPeriod);

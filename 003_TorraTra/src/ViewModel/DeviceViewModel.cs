@@ -927,13 +927,12 @@ namespace TorraTra.ViewModel
             {
                 if (value != null && value != assignedPeriod)
                 {
+                    if (assignedPeriod != null)
+                        assignedPeriod.PropertyChanged -= AssignedPeriodChanged;
                     assignedPeriod = value;
                     // Relays any change inside the period as a change of AssignedPeriod, so
                     // bindings on the device row refresh when the period is edited.
-                    assignedPeriod.PropertyChanged += (s, a) =>
-                    {
-                        OnPropertyChanged("AssignedPeriod");
-                    };
+                    assignedPeriod.PropertyChanged += AssignedPeriodChanged;
                     IsArmed = assignedPeriod.PeriodType == Periods.PeriodType.Always;
                     OnPropertyChanged("AssignedPeriod");
                 }
@@ -1366,6 +1365,11 @@ namespace TorraTra.ViewModel
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        private void AssignedPeriodChanged(object sender, PropertyChangedEventArgs args)
+        {
+            OnPropertyChanged("AssignedPeriod");
+        }
+
         /// <summary>
         /// Status events pass only while connection-status subscription is on, and then only when
         /// the device is armed or its status is not NOT_WARNING, so an unarmed device still reports
@@ -1740,8 +1744,15 @@ namespace TorraTra.ViewModel
                 }
             }
             // Exceptions thrown inside a queued task are not caught by the try blocks around
-            // Task.Run; they surface from this await.
-            await Task.WhenAll(aVideoGrabbingTasks);
+            // Task.Run; they surface from this await and are logged here.
+            try
+            {
+                await Task.WhenAll(aVideoGrabbingTasks);
+            }
+            catch (Exception ex)
+            {
+                SDMLogger.Error(nameof(DeviceViewModel), $"FAILED SAVING VIDEO TO DISK: {theDevice.Address}, {ex.StackTrace}");
+            }
         }
 
         /// <summary>
@@ -1822,13 +1833,21 @@ namespace TorraTra.ViewModel
                     }
                 }
             }
-            await Task.WhenAll(aVideoGrabbingTasks);
+            try
+            {
+                await Task.WhenAll(aVideoGrabbingTasks);
+            }
+            catch (Exception ex)
+            {
+                SDMLogger.Error(nameof(DeviceViewModel), $"FAILED SAVING VIDEO TO DISK: {theDevice.Address}, {ex.StackTrace}");
+            }
         }
 
         /// <summary>
-        /// Shared by all instances, used for random temporary file names.
+        /// Shared by all instances, used for random temporary file names. Random.Shared is safe to
+        /// call from the parallel save and download tasks.
         /// </summary>
-        private static Random theRandom = new Random();
+        private static Random theRandom = Random.Shared;
 
         /// <summary>
         /// Records live video to a temporary file for the whole clip window and attaches it. When

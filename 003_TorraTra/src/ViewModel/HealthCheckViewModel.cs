@@ -145,7 +145,7 @@ namespace TorraTra.ViewModel
 
         private string GetExecutionTime(DateTime currentDateTime)
         {
-            Process currentProcess = Process.GetCurrentProcess();
+            using Process currentProcess = Process.GetCurrentProcess();
             // Uptime is the passed time minus the process start time. For example, 1 day, 2 hours,
             // 3 minutes and 4 seconds prints as "1.02:03:04", with fractional seconds added when
             // present.
@@ -160,7 +160,7 @@ namespace TorraTra.ViewModel
 
         private string GetCPUUsage()
         {
-            Process currentProcess = Process.GetCurrentProcess();
+            using Process currentProcess = Process.GetCurrentProcess();
 
             TimeSpan startCPUTime = currentProcess.TotalProcessorTime;
             DateTime startTime = DateTime.Now;
@@ -184,7 +184,8 @@ namespace TorraTra.ViewModel
 
         private string GetMemoryUsage()
         {
-            long appMemoryUsage = Process.GetCurrentProcess().WorkingSet64;
+            using Process currentProcess = Process.GetCurrentProcess();
+            long appMemoryUsage = currentProcess.WorkingSet64;
 
             ulong totalPhysicalMemory = new ComputerInfo().TotalPhysicalMemory;
 

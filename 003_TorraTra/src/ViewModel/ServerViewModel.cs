@@ -212,6 +212,7 @@ namespace TorraTra.ViewModel
         this.serverSettings.localLogPath = this.backupSettings.localLogPath;
         this.serverSettings.localRecPath = this.backupSettings.localRecPath;
         this.serverSettings.syslogEnabled = this.backupSettings.syslogEnabled;
+        this.serverSettings.selectedServer = this.backupSettings.selectedServer;
         this.backupSettings = default(ServerSettings);
 
         isInEditMode = false;
@@ -876,7 +877,7 @@ namespace TorraTra.ViewModel
     }
 
     /// <summary>
-    /// Every type needs a non-empty address and a port from 1 to 65536 inclusive. The Manitou type
+    /// Every type needs a non-empty address and a port from 1 to 65535 inclusive. The Manitou type
     /// also needs a positive gateway ID and, when discontinuous, a non-empty test ID and a positive
     /// frequency. For example, Manitou with port 1234 and gateway 0 fails, while SBN with the same
     /// values passes.
@@ -886,7 +887,7 @@ namespace TorraTra.ViewModel
       Boolean isValid = false;
       if (ServerType.Manitou == this.SelectedServer)
       {
-        isValid = !String.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65536 && ServerGatewayID > 0;
+        isValid = !String.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65535 && ServerGatewayID > 0;
         if (isValid && this.ServerCommType == ServerCommType.Discontinuous)
         {
           isValid = !String.IsNullOrEmpty(ServerTestID) && ServerTestFrequency > 0;
@@ -894,15 +895,15 @@ namespace TorraTra.ViewModel
       }
       else if (ServerType.SBN == this.SelectedServer)
       {
-        isValid = !String.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65536;
+        isValid = !String.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65535;
       }
       else if (ServerType.VDM == this.SelectedServer)
       {
-        isValid = !String.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65536;
+        isValid = !String.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65535;
       }
       else
       {
-        isValid = !String.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65536;
+        isValid = !String.IsNullOrEmpty(ServerAddress) && ServerPort > 0 && ServerPort <= 65535;
       }
       return isValid;
     }
@@ -960,14 +961,14 @@ namespace TorraTra.ViewModel
         {
           ServerSettings compo = (ServerSettings)obj;
           if ((String.IsNullOrEmpty(this.address) && String.IsNullOrEmpty(compo.address)) ||
-            (this.address.Equals(compo.address)))
+            (String.Equals(this.address, compo.address)))
           {
             if ((this.port == compo.port) && (this.gatewayID == compo.gatewayID) && (this.commType == compo.commType) &&
             (this.localLogPath == compo.localLogPath) && (this.localRecPath == compo.localRecPath) &&
             (this.syslogEnabled == compo.syslogEnabled) && (this.selectedServer == compo.selectedServer))
             {
               isEqual = ((String.IsNullOrEmpty(this.testID) && String.IsNullOrEmpty(compo.testID)) ||
-                (this.testID.Equals(compo.testID))) && (this.testFrequency == compo.testFrequency);
+                (String.Equals(this.testID, compo.testID))) && (this.testFrequency == compo.testFrequency);
             }
           }
         }

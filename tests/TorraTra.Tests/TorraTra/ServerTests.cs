@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using DeviceLib;
 using ReceiverStub;
@@ -30,11 +32,21 @@ namespace TorraTra.Tests.TorraTra {
             } while (aCount != aReceiver.Received.Count);
         }
 
-        private static ARCServer Create(string aKind, XmlReceiver aReceiver) => aKind switch {
-            "Manitou" => new ManitouServer(aReceiver.Address, aReceiver.Port, 7, "T1"),
-            "SBN" => new SBNServer(aReceiver.Address, aReceiver.Port, 0, null, -1, true),
-            _ => new VDMServer(aReceiver.Address, aReceiver.Port, 0, null, -1, true),
+        private static ARCServer Create(string aKind, XmlReceiver aReceiver) => Create(aKind, aReceiver.Address, aReceiver.Port);
+
+        private static ARCServer Create(string aKind, string anAddress, int aPort) => aKind switch {
+            "Manitou" => new ManitouServer(anAddress, aPort, 7, "T1"),
+            "SBN" => new SBNServer(anAddress, aPort, 0, null, -1, true),
+            _ => new VDMServer(anAddress, aPort, 0, null, -1, true),
         };
+
+        private static int FreePort() {
+            var aListener = new TcpListener(IPAddress.Loopback, 0);
+            aListener.Start();
+            int aPort = ((IPEndPoint)aListener.LocalEndpoint).Port;
+            aListener.Stop();
+            return aPort;
+        }
 
         [Theory]
         [InlineData("Manitou", CommType.CONTINOUS)]
@@ -86,6 +98,74 @@ namespace TorraTra.Tests.TorraTra {
                 aServer.CommType = CommType.CONTINOUS;
                 Assert.False(aServer.Connected);
                 Assert.Equal(CommType.TIMEOUT, aServer.CommType);
+            } finally {
+                aServer.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task ACentreThatAcceptsButNeverAnswersTimesTheSendOutAndIsRedialled() {
+            await Task.WhenAll(new[] { "Manitou", "SBN", "VDM" }.Select(async aKind => {
+                var aCentre = new TcpListener(IPAddress.Loopback, 0);
+                aCentre.Start();
+                var aLinks = new List<TcpClient>();
+                _ = Task.Run(async () => {
+                    try { while (true) { TcpClient c = await aCentre.AcceptTcpClientAsync(); lock (aLinks) aLinks.Add(c); } } catch (Exception) { }
+                });
+                ARCServer aServer = Create(aKind, "127.0.0.1", ((IPEndPoint)aCentre.LocalEndpoint).Port);
+                try {
+                    aServer.CommType = CommType.CONTINOUS;
+                    // The keep-alive sent on connecting gets no answer; after the retries the link is dialled again.
+                    Assert.True(await Eventually(() => { lock (aLinks) return aLinks.Count >= 2; }, 40000), aKind);
+                } finally {
+                    aCentre.Stop();
+                    lock (aLinks) aLinks.ForEach(c => c.Close());
+                    await Task.Delay(1000);
+                    aServer.Dispose();
+                }
+            }));
+        }
+
+        [Fact]
+        public async Task AProbeAnsweredBeforeTheCentreFailsAgainKeepsTheCheckerProbing() {
+            await Task.WhenAll(new[] { "Manitou", "SBN", "VDM" }.Select(async aKind => {
+                int aPort = FreePort();
+                ARCServer aServer = Create(aKind, "127.0.0.1", aPort);
+                XmlReceiver aReceiver = null;
+                try {
+                    aServer.CommType = CommType.CONTINOUS;
+                    Assert.Equal(CommType.TIMEOUT, aServer.CommType);
+                    // The centre answers the checker's probe and is gone when the link is dialled.
+                    var aOnce = new TcpListener(IPAddress.Loopback, aPort);
+                    aOnce.Start();
+                    using (TcpClient aProbe = await aOnce.AcceptTcpClientAsync()) {
+                        aOnce.Stop();
+                        NetworkStream aStream = aProbe.GetStream();
+                        await aStream.ReadAsync(new byte[4096]);
+                        await aStream.WriteAsync(new byte[] { 0x02, (byte)'<', (byte)'a', (byte)'/', (byte)'>', 0x03 });
+                        await aStream.ReadAsync(new byte[4096]);
+                    }
+                    aReceiver = new XmlReceiver(aPort, aKind == "Manitou");
+                    Assert.True(await Eventually(() => aServer.CommType == CommType.CONTINOUS && aServer.Connected, 15000), aKind);
+                    await Quiet(aReceiver);
+                } finally {
+                    aServer.Dispose();
+                    aReceiver?.Dispose();
+                }
+            }));
+        }
+
+        [Fact]
+        public async Task ADiscontinuousSendToASBNCentreThatWentDownEnds() {
+            var aReceiver = XmlReceiver.SBN();
+            ARCServer aServer = Create("SBN", aReceiver);
+            try {
+                aServer.CommType = CommType.DISCONTINOUS;
+                await Quiet(aReceiver);
+                aReceiver.Dispose();
+                Task aSend = Task.Run(() => aServer.handleAlarmEvent("cam7", new List<Tuple<int, bool, int>> { Tuple.Create(3, true, 0) }));
+                Assert.Same(aSend, await Task.WhenAny(aSend, Task.Delay(10000)));
+                Assert.False(aServer.Connected);
             } finally {
                 aServer.Dispose();
             }

@@ -70,17 +70,35 @@ namespace TorraTra.Tests.TorraTra {
         }
 
         [Fact]
-        public void CsvImportReadsEachRowUntilABadOne() {
+        public void CsvImportReadsEachRowAndReportsABadOne() {
             string aPath = TempFile("devices.csv");
-            File.WriteAllLines(aPath, new[] {
-                "Grabador 1;dev1;127.0.0.1;1;admin;secret;554;key1",
-                "Grabador 2;dev2;127.0.0.1;notaport;admin;secret;554;key2",
-            });
+            File.WriteAllLines(aPath, new[] { "Grabador 1;dev1;127.0.0.1;1;admin;secret;554;key1" });
             var aDevices = ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.CSV, aPath);
             var aDevice = Assert.Single(aDevices);
             Assert.Equal("dev1", aDevice.DeviceID);
             Assert.Equal("<IMPORTED>", aDevice.Group);
             Assert.Equal(554, aDevice.RTSPPort);
+
+            File.AppendAllLines(aPath, new[] { "Grabador 2;dev2;127.0.0.1;notaport;admin;secret;554;key2" });
+            Assert.Throws<FormatException>(() => ImportExportManager.FileToDeviceList(ImportExportManager.FILETYPE.CSV, aPath));
+        }
+
+        [Fact]
+        public void ExportOverwritesAnExistingFile() {
+            string aSaved = Globals.CFG_BASEDIR + "\\enc_device.cfg";
+            bool aHadSaved = File.Exists(aSaved);
+            if (!aHadSaved)
+                File.WriteAllBytes(aSaved, new byte[] { 1, 2, 3 });
+            try {
+                string aPath = TempFile("devices.sdm");
+                File.WriteAllText(aPath, "older export");
+                ImportExportManager.DeviceListToSdmFile(aPath);
+                using var aZip = System.IO.Compression.ZipFile.OpenRead(aPath);
+                Assert.Equal("enc_device.cfg", Assert.Single(aZip.Entries).Name);
+            } finally {
+                if (!aHadSaved)
+                    File.Delete(aSaved);
+            }
         }
 
         [Fact]

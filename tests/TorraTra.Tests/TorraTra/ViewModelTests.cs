@@ -107,6 +107,7 @@ namespace TorraTra.Tests.TorraTra {
             Assert.True(aServer.ValidateData());
             aServer.CancelEdit();
             Assert.Equal(7, aServer.ServerGatewayID);
+            Assert.Equal(ServerType.Manitou, aServer.SelectedServer);
             Assert.True(aServer.Connected);
 
             await Quiet(aReceiver);

@@ -231,7 +231,7 @@ namespace TorraTra.Model.Server.Manitou
                 Buffer.BlockCopy(messageData, 0, buffer, 1, messageData.Length);
                 buffer[buffer.Length - 1] = END_OF_TEXT;
 
-                TcpClient testTcpClient = new TcpClient(Address, Port);
+                using TcpClient testTcpClient = new TcpClient(Address, Port);
 
                 // With a 3000 ms receive timeout, a server that accepts the connection but never
                 // answers makes Read throw, and the catch block treats that as offline.
@@ -246,16 +246,17 @@ namespace TorraTra.Model.Server.Manitou
                 //NSM-3250 - #H1169 ARC Manitou SDM Error in CommType Value
                 this.CommType = auxCommType;
 
-                // The setter above disposes and clears this field when the mode actually changes,
-                // so this only acts when the field still holds a timer afterwards.
-                if (theTcpClientConnectionServerCheckerTimer != null)
+                // The setter above disposes and clears this field when the mode actually changes.
+                // When its reconnect failed, it is back in TIMEOUT with a new checker timer, which
+                // must keep probing, so this only acts once the link is up again.
+                if (commType != CommType.TIMEOUT && theTcpClientConnectionServerCheckerTimer != null)
                 {
                     theTcpClientConnectionServerCheckerTimer.Dispose();
                 }
                 serverStream.Close();
                 testTcpClient.Close();
 
-                Connected = true;
+                Connected = commType != CommType.TIMEOUT;
             }
             catch (Exception e)
             {
@@ -917,9 +918,8 @@ namespace TorraTra.Model.Server.Manitou
         /// <summary>
         /// Frames the message, sends it and waits for an answer, holding theNetSem for the whole
         /// exchange so calls to this method never interleave on the socket. The inner loop retries
-        /// the write and read up to MAX_RETRIES times on I/O errors, and the outer loop repeats
-        /// only when the connect is refused. Once the retries are used up, the mode is switched to
-        /// TIMEOUT and the method returns.
+        /// the write and read up to MAX_RETRIES times on I/O errors; a failed connect ends the send.
+        /// Once the retries are used up, the mode is switched to TIMEOUT and the method returns.
         /// </summary>
         private async Task sendToServerAsync(Message aMessage)
         {
@@ -939,7 +939,7 @@ namespace TorraTra.Model.Server.Manitou
 
                 // anIsRejected stays true only while the connect is refused or the retries keep
                 // failing. anIsTimeout ends the outer loop once the mode has been switched to
-                // TIMEOUT.
+                // TIMEOUT or the connect failed.
                 bool anIsRejected = true;
                 bool anIsTimeout = false;
                 while (anIsRejected && !anIsTimeout)
@@ -947,8 +947,7 @@ namespace TorraTra.Model.Server.Manitou
                     try
                     {
                         bool anIsResponseReceived = false;
-                        // Reset on every pass of the outer loop, so each retry after a refused
-                        // connect gets a fresh MAX_RETRIES budget.
+                        // Reset on every pass of the outer loop.
                         int aNumberRetries = 0;
                         while (!anIsResponseReceived && aNumberRetries < MAX_RETRIES)
                         {
@@ -971,8 +970,10 @@ namespace TorraTra.Model.Server.Manitou
                             {
                                 await TcpClient.GetStream().WriteAsync(aTmpMessageData, 0, aTmpMessageData.Length);
                                 var aRecvBuffer = new byte[512];
-                                // A single read of up to 512 bytes is taken as the whole answer.
-                                var aLength = await TcpClient.GetStream().ReadAsync(aRecvBuffer, 0, aRecvBuffer.Length);
+                                // A single read of up to 512 bytes is taken as the whole answer. It is
+                                // a blocking read, since only that one honours ReceiveTimeout: a
+                                // server that never answers makes it throw IOException.
+                                var aLength = TcpClient.GetStream().Read(aRecvBuffer, 0, aRecvBuffer.Length);
                                 // Any completed read counts as an answer, even zero bytes from a
                                 // closed connection. The reply is not checked for acceptance.
                                 anIsResponseReceived = true;
@@ -1021,7 +1022,7 @@ namespace TorraTra.Model.Server.Manitou
                             {
                                 // In DISCONTINOUS mode the connection is closed after each
                                 // attempt, whether the attempt succeeded or failed.
-                                if (commType == CommType.DISCONTINOUS && TcpClient.Connected)
+                                if (commType == CommType.DISCONTINOUS)
                                 {
                                     TcpClient.Close();
                                 }
@@ -1047,10 +1048,10 @@ namespace TorraTra.Model.Server.Manitou
                     }
                     catch (System.Net.Sockets.SocketException e)
                     {
-                        // WSAECONNREFUSED keeps anIsRejected true, so the outer loop dials again
-                        // with fresh retries. Any other socket error ends the loop without another
-                        // attempt.
+                        // WSAECONNREFUSED keeps anIsRejected true, so Connected drops. Like any
+                        // other socket error it ends the loop without another attempt.
                         anIsRejected = e.ErrorCode == WSAECONNREFUSED;
+                        anIsTimeout = true;
                         SDMLogger.Error("CRA Manitou", e.StackTrace);
                     }
                     //This can catch a write error when we close the connection on discontinuous mode (shortly after receiving a message).

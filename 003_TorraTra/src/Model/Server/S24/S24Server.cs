@@ -51,8 +51,9 @@ namespace TorraTra.Model.Server.S24
             set
             {
                 // The setter ignores value. Each assignment marks the server connected and starts
-                // a new timer, replacing the reference to any earlier timer in the field.
+                // a new timer, disposing any earlier timer in the field.
                 this.Connected = true;
+                theTcpClientConnectionServerCheckerTimer?.Dispose();
                 // The timer first fires after CHECK_SERVER_TIMER and then again every
                 // CHECK_SERVER_TIMER, calling the override below.
                 theTcpClientConnectionServerCheckerTimer = new Timer(ServerConnectionCheckerTimerCallback, null, S24Server.CHECK_SERVER_TIMER, S24Server.CHECK_SERVER_TIMER);

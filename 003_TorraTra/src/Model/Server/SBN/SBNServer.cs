@@ -189,7 +189,7 @@ namespace TorraTra.Model.Server.SBN
             try
             {
                 byte[] testBytes = new AliveDocument().serialize();
-                TcpClient testClient = new TcpClient(Address, Port) { ReceiveTimeout = 3000 };
+                using TcpClient testClient = new TcpClient(Address, Port) { ReceiveTimeout = 3000 };
                 NetworkStream testStream = testClient.GetStream();
                 testStream.Write(testBytes, 0, testBytes.Length);
 
@@ -202,12 +202,13 @@ namespace TorraTra.Model.Server.SBN
 
                 // Connected is raised before the mode is restored. The next line assigns
                 // auxCommType, which differs from the TIMEOUT left in commType, so the setter
-                // reconnects and also disposes this checker timer.
+                // reconnects and also disposes this checker timer. When that reconnect fails, the
+                // setter is back in TIMEOUT with a new checker timer, which is kept.
                 Connected = true; //Success
                 //Change the communication type to the original if it is connected again.
                 CommType = auxCommType;
 
-                if (theTcpClientConnectionServerCheckerTimer != null)
+                if (commType != CommType.TIMEOUT && theTcpClientConnectionServerCheckerTimer != null)
                 {
                     theTcpClientConnectionServerCheckerTimer.Dispose();
                 }
@@ -1175,8 +1176,8 @@ namespace TorraTra.Model.Server.SBN
 
                 // The outer loop ends after a round that got a reply, which leaves anIsRejected
                 // false. It also ends after a round that used up MAX_RETRIES, which sets
-                // anIsTimeout. A SocketException or IOException that escapes a round starts a new
-                // one.
+                // anIsTimeout, as does a SocketException that escapes a round. An IOException that
+                // escapes a round starts a new one.
                 while (anIsRejected && !anIsTimeout)
                 {
                     try
@@ -1214,8 +1215,9 @@ namespace TorraTra.Model.Server.SBN
                                 byte[] aRecvBuffer = new byte[512];
                                 // One read of up to 512 bytes is taken as the whole reply. Any
                                 // completed read, even one of 0 bytes, sets anIsResponseReceived
-                                // and ends the retries.
-                                Int32 bytesReceived = await TcpClient.GetStream().ReadAsync(aRecvBuffer, 0, aRecvBuffer.Length);
+                                // and ends the retries. The read blocks, since only a blocking
+                                // read honours ReceiveTimeout; a silent centre throws IOException.
+                                Int32 bytesReceived = TcpClient.GetStream().Read(aRecvBuffer, 0, aRecvBuffer.Length);
                                 anIsResponseReceived = true;
 
                                 byte[] aAckResponse = new byte[bytesReceived];
@@ -1256,10 +1258,7 @@ namespace TorraTra.Model.Server.SBN
                                 // sends in that mode.
                                 if (commType == CommType.DISCONTINOUS)
                                 {
-                                    if (TcpClient.Connected)
-                                    {
-                                        TcpClient.Close();
-                                    }
+                                    TcpClient.Close();
                                 }
                             }
                         }
@@ -1284,16 +1283,15 @@ namespace TorraTra.Model.Server.SBN
                     }
                     catch (SocketException exception)
                     {
-                        // A SocketException from the discontinuous-mode constructor lands here.
-                        // continue starts a new round with aNumberRetries back at 0, and the
-                        // semaphore stays held throughout.
+                        // A SocketException from the discontinuous-mode constructor lands here. It
+                        // ends the send, as an unreachable centre would refuse every new round.
                         SDMLogger.Error("CRA SBN", exception.StackTrace);
+                        anIsTimeout = true;
                         continue;
                     }
                     catch (IOException exception)
                     {
-                        // Handled the same way as a SocketException: it is logged and a new round
-                        // begins.
+                        // It is logged and a new round begins.
                         SDMLogger.Error("CRA SBN", exception.StackTrace);
                         continue;
                     }

@@ -180,7 +180,7 @@ namespace TorraTra.Model.Server.VDM
                 byte[] serializedMessage = am.serialize();
                 // The 3000 ms receive timeout bounds how long a silent server can hold the probe
                 // before the read throws.
-                System.Net.Sockets.TcpClient client =
+                using System.Net.Sockets.TcpClient client =
                     new System.Net.Sockets.TcpClient(this.Address, this.Port) { ReceiveTimeout = 3000 };
                 System.Net.Sockets.NetworkStream stream = client.GetStream();
                 stream.Write(serializedMessage, 0, serializedMessage.Length);
@@ -191,9 +191,10 @@ namespace TorraTra.Model.Server.VDM
                 this.Connected = true;
                 // Going through the property runs the full setter. Because the field holds
                 // TIMEOUT, the remembered mode differs from it, so the setter reconnects, disposes
-                // this checker timer and restarts the keep-alive.
+                // this checker timer and restarts the keep-alive. When that reconnect fails, the
+                // setter is back in TIMEOUT with a new checker timer, which is kept.
                 this.CommType = this.auxCommType;
-                if (this.theTcpClientConnectionServerCheckerTimer != null)
+                if (this.commType != CommType.TIMEOUT && this.theTcpClientConnectionServerCheckerTimer != null)
                 {
                     this.theTcpClientConnectionServerCheckerTimer.Dispose();
                 }
@@ -920,7 +921,9 @@ namespace TorraTra.Model.Server.VDM
                                 // The reply is read in one call of up to 512 bytes. A longer reply
                                 // is only partly read here.
                                 byte[] recvBuffer = new byte[512];
-                                int recvCount = await this.TcpClient.GetStream().ReadAsync(recvBuffer, 0, recvBuffer.Length);
+                                // The read blocks, since only a blocking read honours
+                                // ReceiveTimeout; a silent server makes it throw IOException.
+                                int recvCount = this.TcpClient.GetStream().Read(recvBuffer, 0, recvBuffer.Length);
                                 // Any completed read marks the response as received, whatever its
                                 // content.
                                 anIsResponseReceived = true;
@@ -957,7 +960,7 @@ namespace TorraTra.Model.Server.VDM
                             {
                                 // In discontinuous mode the per-attempt connection is closed after
                                 // each try, whether it succeeded or failed.
-                                if (this.commType == CommType.DISCONTINOUS && this.TcpClient.Connected)
+                                if (this.commType == CommType.DISCONTINOUS)
                                 {
                                     this.TcpClient.Close();
                                 }
