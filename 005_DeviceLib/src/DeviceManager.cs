@@ -207,10 +207,9 @@ namespace DeviceLib
                 {
                     if ( MelraRia.MelraRia.OpenSDK_InitLib( Ezviz.EzvizDevice.AUTH_ADDRESS, Ezviz.EzvizDevice.PLATFORM_ADDRESS, anAppKey ) == 0 )
                     {
-                        // The token request runs on the thread pool. If the request fails, the
-                        // lambda returns an empty string. If the request succeeds but the token
-                        // cannot be read from the JSON, it returns the raw response body, because
-                        // that is what aResponseBody holds when the exception is caught.
+                        // The token request runs on the thread pool. If the request fails, or the
+                        // token cannot be read from the JSON, the lambda returns an empty string,
+                        // as it does when no answer comes within WAIT_TIMEOUT.
                         Task< string > token_task = Task.Run( async ( ) =>
                         {
                             //Payload to use
@@ -220,8 +219,8 @@ namespace DeviceLib
                             try
                             {
                                 // creating an instance of HTTPClient class.
-                                HttpClient client = new HttpClient( );
-                                HttpResponseMessage response = await client.GetAsync( aTokenUrl );
+                                using HttpClient client = new HttpClient( );
+                                using HttpResponseMessage response = await client.GetAsync( aTokenUrl );
                                 response.EnsureSuccessStatusCode( );
 
                                 aResponseBody = await response.Content.ReadAsStringAsync( );
@@ -232,19 +231,19 @@ namespace DeviceLib
                             }
 
                             catch ( Exception )
-                            { }
+                            { aResponseBody = String.Empty; }
 
                             return aResponseBody;
                         } );
 
-                        token_task.Wait(WAIT_TIMEOUT);
+                        bool aTokenReady = token_task.Wait(WAIT_TIMEOUT);
 
                         CHCNetSDK.NET_SDK_P2P_SERVER_2B byP2PCfg = new CHCNetSDK.NET_SDK_P2P_SERVER_2B();
                         byP2PCfg.pAppID = anAppKey;
                         byP2PCfg.byPlatformType = 1;
                         byP2PCfg.pAuthAddr = Fendator.FendatorDevice.AUTH_ADDRESS;
                         byP2PCfg.pPlatformAddr = Fendator.FendatorDevice.PLATFORM_ADDRESS;
-                        byP2PCfg.pToken = token_task.Result;
+                        byP2PCfg.pToken = aTokenReady ? token_task.Result : String.Empty;
 
                         // The native call takes a pointer, so the struct is copied into unmanaged
                         // memory of its marshalled size. The catch below swallows exceptions from
@@ -367,10 +366,17 @@ namespace DeviceLib
             // loop stops without waiting for the rest. Example: Uniview and Fendator are enabled;
             // Uniview finishes first as DEVICE_OFFLINE and is dropped, then Fendator finishes
             // connected and is returned. If both come back offline, the set empties.
-            do
+            while ( tasks.Count != 0 )
             {
                 //We wait until any of the tasks concludes.
                 Task< Device > completed = Task.WhenAny( tasks ).Result;
+
+                // A probe whose Connect threw is dropped like an offline one.
+                if ( completed.IsFaulted )
+                {
+                    tasks.Remove( completed );
+                    continue;
+                }
 
                 //The device created by the first completed task.
                 result = completed.Result;
@@ -387,7 +393,13 @@ namespace DeviceLib
                 { break; }
             }
 
-            while ( tasks.Count != 0 );
+            // The probes still in the set besides the winner are logged out once they finish, so
+            // no other vendor keeps a session to the address.
+            foreach ( Task< Device > aProbe in tasks )
+            {
+                Device aWinner = result;
+                aProbe.ContinueWith( t => { if ( t.Status == TaskStatus.RanToCompletion && t.Result != aWinner ) t.Result.Disconnect( ); } );
+            }
 
             // A winning task is never removed from the set, so the set is empty exactly when every
             // probe failed. In that case a fresh UnknownDevice replaces the last failed probe.
@@ -446,7 +458,8 @@ namespace DeviceLib
         {
             // Cleans up every SDK regardless of which flags Init received, each in its own
             // fire-and-forget task. The method returns before any cleanup finishes and leaves the
-            // initialized flag and the registered devices unchanged.
+            // registered devices unchanged; a later Init initializes the SDKs again.
+            theIsInitialized = false;
             Task.Run( ( ) =>
             {
                 DHClient.DHCleanup( );

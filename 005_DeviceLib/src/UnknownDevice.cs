@@ -56,8 +56,8 @@ namespace DeviceLib
 
         public override Task<Tuple<int, string>> DownloadVideoAsync(int aChannel, DateTime aStartTime, DateTime aStopTime, string aFilePath, bool anAddExtension, int aDownloadAsyncWaiting, int aRtspPort, int aPageBit, bool aWaitForVideo = false)
         {
-            // The task's body yields null, so callers receive no download id or file path.
-            return new Task<Tuple<int, string>>(() => { return null; });
+            // The finished task yields null, so callers receive no download id or file path.
+            return Task.FromResult<Tuple<int, string>>(null);
         }
 
         public override bool StopDownload(int aFileHandle, string filepath)

@@ -282,5 +282,7 @@ namespace SASMSDK
         }
 
         public static bool NET_SDK_StopSaveLiveData(long aPlay) { return aPlay > 0; }
+
+        public static bool NET_SDK_StopLivePlay(long aPlay) { return aPlay > 0; }
     }
 }

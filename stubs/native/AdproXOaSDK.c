@@ -242,8 +242,8 @@ int StartSequenceDownloadExt(unsigned char inst, unsigned char ch, const char *i
                              unsigned char fh, unsigned char fm, unsigned char fs, unsigned char th, unsigned char tm, unsigned char ts)
 {
     pthread_t th_id;
-    (void)rtsp; (void)user; (void)y; (void)mo; (void)d; (void)fh; (void)fm; (void)fs; (void)th; (void)tm; (void)ts;
-    if (strcmp(ip, dev_ip) != 0 || strcmp(pass, dev_pass) != 0 || ch >= dev_cams) return -1;
+    (void)rtsp; (void)y; (void)mo; (void)d; (void)fh; (void)fm; (void)fs; (void)th; (void)tm; (void)ts;
+    if (strcmp(ip, dev_ip) != 0 || user != (unsigned char)atoi(dev_user) || strcmp(pass, dev_pass) != 0 || ch >= dev_cams) return -1;
     write_file(folders[inst], file);
     finished_cbs[inst] = NULL;
     if (pthread_create(&th_id, NULL, finish_later, (void *)(size_t)inst) == 0) pthread_detach(th_id);

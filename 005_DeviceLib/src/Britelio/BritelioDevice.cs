@@ -145,6 +145,8 @@ namespace DeviceLib.Britelio
             // full.
             if (this.LoginId == -1 && theInstanceSet.Count < MAX_INSTANCES)
             {
+                // Disconnect cleared the vendor.
+                DevVendor = DeviceVendor.BRITELIO;
                 lock (theInstanceSetLock)
                 {
                     // Next(0, 254) yields 0 to 253; the loop redraws until it finds a number that
@@ -169,9 +171,9 @@ namespace DeviceLib.Britelio
                     try
                     {
                         // The extended login takes the user as a byte, so it is tried only when
-                        // every character of Address is a digit, and it throws into the empty
+                        // every character of Username is a digit, and it throws into the empty
                         // catch when Username is not a number from 0 to 255.
-                        if (Address.All(char.IsDigit))
+                        if (Username.All(char.IsDigit))
                         {
                             LoginId = XOSDKCS.ControlConnectExt(Convert.ToByte(theInstance), Address, (uint)Port, Convert.ToByte(Username), Password);
                         }
@@ -201,6 +203,9 @@ namespace DeviceLib.Britelio
                         this.LoginId = theInstance;
                         thePageCallback = BritelioPageCallback;
                         theFinishedCallback = BritelioFinishCallback;
+                        // Disconnect disposed the previous session's semaphore.
+                        if (theDownloadSemaphore == null)
+                            theDownloadSemaphore = new Semaphore(32, 32);
 
                         try
                         {
@@ -360,12 +365,18 @@ namespace DeviceLib.Britelio
                     {
                         // Login failed, so the number claimed above goes back to the pool for
                         // other devices.
-                        theInstanceSet.Remove(Convert.ToByte(theInstance));
+                        lock (theInstanceSetLock)
+                        {
+                            theInstanceSet.Remove(Convert.ToByte(theInstance));
+                        }
                     }
                 }
                 else
                 {
-                    theInstanceSet.Remove(Convert.ToByte(theInstance));
+                    lock (theInstanceSetLock)
+                    {
+                        theInstanceSet.Remove(Convert.ToByte(theInstance));
+                    }
                 }
             }
         }
@@ -461,8 +472,10 @@ namespace DeviceLib.Britelio
                 theFinishedCallback = null;
 
                 // After disposal any WaitOne or Release on this semaphore throws
-                // ObjectDisposedException; the finished callback catches it.
+                // ObjectDisposedException; the finished callback catches it. The next Connect
+                // makes a new one.
                 theDownloadSemaphore.Dispose();
+                theDownloadSemaphore = null;
 
                 try
                 {
@@ -512,6 +525,7 @@ namespace DeviceLib.Britelio
         /// from bytes 508 and 509. If the read fails, a TCP connect to Address and Port counts as
         /// ONLINE; if that fails too, an ICMP echo gives ONLINE on success and FUNCTIONAL on any
         /// other reply status. The level stays OFFLINE when the ICMP send throws a PingException.
+        /// Before the first Connect there is no instance number, so the SDK read is skipped.
         /// </summary>
         private ConnectivityLevel Ping()
         {
@@ -519,7 +533,7 @@ namespace DeviceLib.Britelio
             try
             {
                 byte[] pageBuffer = new byte[4096];
-                if (XOSDKCS.GetPageStatus(Convert.ToByte(theInstance), Convert.ToByte(PageType.PAGE_TYPE_INFO), pageBuffer, (uint)pageBuffer.Length, 0, 4095) == 0)
+                if (theInstance != -1 && XOSDKCS.GetPageStatus(Convert.ToByte(theInstance), Convert.ToByte(PageType.PAGE_TYPE_INFO), pageBuffer, (uint)pageBuffer.Length, 0, 4095) == 0)
                 {
                     // Both bytes zero gives ONLINE; any non-zero value gives FUNCTIONAL, which
                     // CheckConnectivity does not count as online.
@@ -611,8 +625,6 @@ namespace DeviceLib.Britelio
                                 int end = line.IndexOf("=");
                                 int diskId = Convert.ToInt32(line.Substring(begin, end - begin));
                                 int diskStatus = line.Contains(HDD_ACTIVE) ? 0 : 1; // 1 means not active ie there is a problem
-                                // Adds to whatever theMissingDisks already held before this call.
-                                theMissingDisks += diskStatus;
                                 diskStatus_new.Add(new Tuple<int, int>(diskId, diskStatus));
                             }
                         }
@@ -626,12 +638,12 @@ namespace DeviceLib.Britelio
             // the comparison below works on that partial list.
             List<Tuple<int, bool, int>> hddChangeset = new List<Tuple<int, bool, int>>();
             // First branch: fewer inactive disks than slots. tmp is the slot count minus the
-            // inactive count, and theMissingDisks moves to tmp. For example, with 4 slots, 2
-            // reported disks both active and theMissingDisks 0, tmp is 4, so disks 3 and 4 get
-            // flag true and theMissingDisks becomes 4.
+            // reported disks, and theMissingDisks moves to tmp. For example, with 4 slots, 2
+            // reported disks and theMissingDisks 0, tmp is 2, so disks 3 and 4 get flag true and
+            // theMissingDisks becomes 2.
             if (theDiskErrorStatus.Length > diskStatus_new.Count(x => x.Item2 == 1))
             {
-                int tmp = theDiskErrorStatus.Length - diskStatus_new.Count(x => x.Item2 == 1);
+                int tmp = theDiskErrorStatus.Length - diskStatus_new.Count;
                 if (this.theMissingDisks < tmp)
                 {
                     for (int i = diskStatus_new.Count; i < theDiskErrorStatus.Length - theMissingDisks; i++)
@@ -777,6 +789,7 @@ namespace DeviceLib.Britelio
                             // alarm pass.
                             alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs] = Convert.ToByte(tmp);
 
+                            tmp = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_1)
                             {
                                 int index = (int)item;
@@ -784,6 +797,7 @@ namespace DeviceLib.Britelio
                             }
                             alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 1] = Convert.ToByte(tmp);
 
+                            tmp = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_2)
                             {
                                 int index = (int)item;
@@ -791,6 +805,7 @@ namespace DeviceLib.Britelio
                             }
                             alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 2] = Convert.ToByte(tmp);
 
+                            tmp = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_3)
                             {
                                 int index = (int)item;
@@ -798,6 +813,7 @@ namespace DeviceLib.Britelio
                             }
                             alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 3] = Convert.ToByte(tmp);
 
+                            tmp = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_4)
                             {
                                 int index = (int)item;
@@ -805,6 +821,7 @@ namespace DeviceLib.Britelio
                             }
                             alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 4] = Convert.ToByte(tmp);
 
+                            tmp = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_5)
                             {
                                 int index = (int)item;
@@ -812,6 +829,7 @@ namespace DeviceLib.Britelio
                             }
                             alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 5] = Convert.ToByte(tmp);
 
+                            tmp = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_6)
                             {
                                 int index = (int)item;
@@ -819,6 +837,7 @@ namespace DeviceLib.Britelio
                             }
                             alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 6] = Convert.ToByte(tmp);
 
+                            tmp = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_7)
                             {
                                 int index = (int)item;
@@ -1020,12 +1039,12 @@ namespace DeviceLib.Britelio
                         {
                             try
                             {
-                                // Camera input 0 to 7 is bit % 32 minus 14, placed after the alarm
-                                // inputs: with 4 USB and 8 IP inputs, bit 1038 (1038 % 32 = 14)
-                                // lands in slot 12.
-                                int iBufferStart = theDeviceInfo.NumAlarmInputs + theDeviceInfo.NumIpAlarmInputs + (int)(ulPageBit % 32) - 14;
+                                // Camera input 0 to 7 is bit % 32 minus 14, placed after the USB
+                                // inputs as the polling does: with 4 USB inputs, bit 1038
+                                // (1038 % 32 = 14) lands in slot 4.
+                                int iBufferStart = theDeviceInfo.NumAlarmInputs + (int)(ulPageBit % 32) - 14;
 
-                                byte[] alarmBuff = new byte[theDeviceInfo.NumAlarmInputs + theDeviceInfo.NumIpAlarmInputs + theDeviceInfo.NumAnalogChannels + theDeviceInfo.NumIPChannels];
+                                byte[] alarmBuff = new byte[theDeviceInfo.NumAlarmInputs + theDeviceInfo.NumIpAlarmInputs];
                                 alarmBuff[iBufferStart] = ucStatus;
 
                                 List<Tuple<int, bool, int>> alarmInChangeset = CalculateChangeset(theAlarmInStatus, alarmBuff, ulPageBit);
@@ -1436,12 +1455,14 @@ namespace DeviceLib.Britelio
         {
             Tuple<int, string> result = Tuple.Create(-1, string.Format("{0}{1}", aFilePath, DEF_FILE_EXT));
             byte iInstance = 0;
+            bool aPermitTaken = false;
 
             try
             {
                 // Blocks the calling thread, not just the task, while 32 transfers are active on
                 // this device.
                 theDownloadSemaphore.WaitOne();
+                aPermitTaken = true;
 
                 lock (theDownloadIdSetLock)
                 {
@@ -1503,9 +1524,9 @@ namespace DeviceLib.Britelio
                     // aPageBit is overwritten, so all four event fields of the search use
                     // CALLBACK_EVENT_TYPE_ALL.
                     aPageBit = (int)CallbackEventType.CALLBACK_EVENT_TYPE_ALL;
-                    // The camera mask is 10 to the power of the channel minus one: channel 1 gives
-                    // 1, channel 2 gives 10, channel 3 gives 100.
-                    double bin = Math.Pow(10, aChannel - 1);
+                    // The camera mask has one bit per camera: channel 1 gives 1, channel 2 gives 2,
+                    // channel 3 gives 4.
+                    double bin = Math.Pow(2, aChannel - 1);
                     SSearchCrit sCrit = new SSearchCrit();
                     sCrit.ui16SearchEvent1 = Convert.ToUInt16(aPageBit);
                     sCrit.ui16SearchEvent2 = Convert.ToUInt16(aPageBit);
@@ -1545,14 +1566,13 @@ namespace DeviceLib.Britelio
                         retry = 5;
                         while (retry > 0)
                         {
-                            // Only the stop time of day is passed, and the user goes in as the
-                            // numeric value of its first character, so a user starting with '5'
-                            // gives 5.
+                            // Only the stop time of day is passed, and the user goes in as its
+                            // numeric value, as at login.
                             iRtn = XOSDKCS.StartSequenceDownloadExt(iInstance,
                                                                     Convert.ToByte(aChannel),
                                                                     Address,
                                                                     (uint)aRtspPort,
-                                                                    Convert.ToByte(char.GetNumericValue(Username.ToCharArray()[0])),
+                                                                    Convert.ToByte(Username),
                                                                     Password,
                                                                     string.Format("{0}{1}", fileName, DEF_FILE_EXT),
                                                                     Convert.ToByte(aStartTime.Year - 2000),
@@ -1591,6 +1611,7 @@ namespace DeviceLib.Britelio
                         else
                         {
                             // No start attempt succeeded, so the permit and the id are given back.
+                            aPermitTaken = false;
                             theDownloadSemaphore.Release();
                             StopDownload(iInstance, string.Empty);
                         }
@@ -1598,6 +1619,7 @@ namespace DeviceLib.Britelio
                     else
                     {
                         // No clips found, so the permit and the id are given back.
+                        aPermitTaken = false;
                         theDownloadSemaphore.Release();
                         StopDownload(iInstance, string.Empty);
                     }
@@ -1605,11 +1627,21 @@ namespace DeviceLib.Britelio
                 else
                 {
                     // The download folder was rejected, so the permit and the id are given back.
+                    aPermitTaken = false;
                     theDownloadSemaphore.Release();
                     StopDownload(iInstance, string.Empty);
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // A step that threw gives the permit and the id back too, unless a branch above
+                // already did or the download started.
+                if (aPermitTaken && result.Item1 == -1)
+                {
+                    theDownloadSemaphore.Release();
+                    StopDownload(iInstance, string.Empty);
+                }
+            }
 
             return result;
         }
@@ -1707,7 +1739,7 @@ namespace DeviceLib.Britelio
                 // id.
                 int firstResponse = XOSDKCS.SetStreamChannel(Convert.ToByte(theInstance), (byte)(aChannel - 1), false);
                 // The whole Username is converted to a byte, so a non-numeric user throws into the
-                // catch and the -1 result is returned.
+                // catch, which gives the permit and the id back, and the -1 result is returned.
                 int secondResponse = XOSDKCS.DecodeVideoStreamExt(iInstance, (byte)(aChannel - 1), Address, (uint)RtspPort, Convert.ToByte(Username), Password, (byte)CONNECTION_TYPE.TCP);
                 int thirdResponse = XOSDKCS.SetDownloadFolder(iInstance, folderPath);
 
@@ -1731,7 +1763,10 @@ namespace DeviceLib.Britelio
                     StopLiveVideoSave(Convert.ToInt32(iInstance));
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                StopLiveVideoSave(Convert.ToInt32(iInstance));
+            }
 
             return result;
         }

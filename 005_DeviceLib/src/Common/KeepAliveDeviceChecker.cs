@@ -54,7 +54,7 @@ namespace DeviceLib.Common
             bool isvalid = true;
             try
             {
-                TcpClient client = new TcpClient(this.theAddressOrName, this.thePort);
+                using TcpClient client = new TcpClient(this.theAddressOrName, this.thePort);
                 client.ReceiveTimeout = 3000;
                 NetworkStream stream = client.GetStream();
 

@@ -16,15 +16,20 @@ namespace DeviceLib.Events
         {
             this.Changeset = changeset;
         }
+        /// <summary>
+        /// Guards the creation of the list as well as each addition, for the parallel downloads.
+        /// </summary>
+        private readonly object theAttachLock = new object();
+
         public void AttachVideo(Tuple<int, string> videoAttachment)
         {
-            if (this.VideoAttachments == null)
+            lock (theAttachLock)
             {
-                this.VideoAttachments = new List<Tuple<int, string>>();
-            }
+                if (this.VideoAttachments == null)
+                {
+                    this.VideoAttachments = new List<Tuple<int, string>>();
+                }
 
-            lock (this.VideoAttachments)
-            {
                 this.VideoAttachments.Add(videoAttachment);
             }
         }

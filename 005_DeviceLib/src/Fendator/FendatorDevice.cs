@@ -59,6 +59,8 @@ namespace DeviceLib.Fendator
         {
             if (this.LoginId != -1)
                 return;
+            // Disconnect cleared the vendor.
+            this.DevVendor = DeviceVendor.FENDATOR;
 
             CHCNetSDK.NET_DVR_DEVICEINFO_V30 aDeviceInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V30();
             try

@@ -68,6 +68,10 @@ namespace DeviceLib.FendatorSmart
         /// managed code for as long as native code may call it.
         /// </summary>
         private SASMSDKCS.NET_MESSAGE_CALLBACK_EX theMessageCallbackEx;
+        /// <summary>
+        /// Held for the same reason, for every download's NET_SDK_GetFileByTimeEx.
+        /// </summary>
+        private readonly SASMSDKCS.BACKUP_DATA_CALLBACK theBackupDataCallback;
 
         /// <summary>
         /// Only records the connection parameters and a not-logged-in state; no SDK call happens
@@ -77,6 +81,7 @@ namespace DeviceLib.FendatorSmart
             : base(anAddress, aPort, anUser, aPassword, aRtspPort)
         {
             this.DevVendor = DeviceVendor.T_SASM;
+            this.theBackupDataCallback = new SASMSDKCS.BACKUP_DATA_CALLBACK(this.BackupDataCallBack);
             this.Status = DeviceStatus.UNKNOWN_DEVICE;
             // -1 is the no-session marker tested throughout the class.
             this.LoginId = -1;
@@ -225,10 +230,12 @@ namespace DeviceLib.FendatorSmart
                     bool diskResult = SASMSDKCS.NET_SDK_GetNextDiskInfo(nFindFile, ptrDiskInfo);
                     if (!diskResult)
                     {
+                        Marshal.FreeHGlobal(ptrDiskInfo);
                         SASMSDKCS.NET_SDK_FindDiskClose(nFindFile);
                         break;
                     }
                     SASMSDKCS.NET_SDK_DISK_INFO currentDiskInfo = (SASMSDKCS.NET_SDK_DISK_INFO)Marshal.PtrToStructure(ptrDiskInfo, typeof(SASMSDKCS.NET_SDK_DISK_INFO));
+                    Marshal.FreeHGlobal(ptrDiskInfo);
 
                     if (currentDiskInfo.diskStatus == 0)
                     {
@@ -416,6 +423,10 @@ namespace DeviceLib.FendatorSmart
                 {
                     //ignored
                 }
+                finally
+                {
+                    Marshal.FreeHGlobal(pAlarmStatus);
+                }
             }
         }
 
@@ -429,6 +440,8 @@ namespace DeviceLib.FendatorSmart
         {
             if (this.LoginId == -1)
             {
+                // Disconnect cleared the vendor.
+                this.DevVendor = DeviceVendor.T_SASM;
                 SASMSDKCS.NET_SDK_DEVICEINFO aDevInfo = new SASMSDKCS.NET_SDK_DEVICEINFO();
 
                 try
@@ -478,11 +491,13 @@ namespace DeviceLib.FendatorSmart
 
                             if (!diskResult)
                             {
+                                Marshal.FreeHGlobal(ptrDiskInfo);
                                 SASMSDKCS.NET_SDK_FindDiskClose(nFindFile);
                                 break;
                             }
 
                             SASMSDKCS.NET_SDK_DISK_INFO currentDiskInfo = (SASMSDKCS.NET_SDK_DISK_INFO)Marshal.PtrToStructure(ptrDiskInfo, typeof(SASMSDKCS.NET_SDK_DISK_INFO));
+                            Marshal.FreeHGlobal(ptrDiskInfo);
 
                             if (currentDiskInfo.diskStatus == 0)
                             {
@@ -568,7 +583,7 @@ namespace DeviceLib.FendatorSmart
             {
                 // Refreshed once per message, before any record is read, so every record in the
                 // buffer is filtered by the same value.
-                aCurrentDevice.IsArmed = this.CheckIfIsArmed();
+                aCurrentDevice.IsArmed = ((FendatorSmartDevice)aCurrentDevice).CheckIfIsArmed();
                 int singleInfoSize = Marshal.SizeOf(typeof(SASMSDKCS.NET_SDK_ALARMINFO_EX));
                 // Whole records only: integer division drops a trailing partial record, so a
                 // length of 2.5 records yields 2.
@@ -611,7 +626,7 @@ namespace DeviceLib.FendatorSmart
                     bool aVideoInEvent = (aInfo[i].dwChannel + 1 < (uint)aCurrentDevice.InternalChannel.Length);
                     // Disk indexes are checked against NumDisks and reported 0-based, unlike
                     // sensors and channels.
-                    bool aDiskEvent = (aInfo[i].dwDisk < (uint)this.NumDisks);
+                    bool aDiskEvent = (aInfo[i].dwDisk < (uint)aCurrentDevice.NumDisks);
 
                     switch (aType)
                     {
@@ -848,6 +863,7 @@ namespace DeviceLib.FendatorSmart
         private DateTime GetLatestRecordedTimeAvailable(int aChannel)
         {
             DateTime ans = DateTime.MinValue;
+            long aFileFindHandle = 0;
             try
             {
                 DateTime aStartTime = this.GetCurrentTime();
@@ -894,7 +910,7 @@ namespace DeviceLib.FendatorSmart
                 et.minute = (byte)aStopTime.Minute;
                 et.second = (byte)aStopTime.Second;
 
-                long aFileFindHandle = SASMSDKCS.NET_SDK_FindFile(this.LoginId, aChannel, ref st, ref et);
+                aFileFindHandle = SASMSDKCS.NET_SDK_FindFile(this.LoginId, aChannel, ref st, ref et);
 
                 // A zero handle means the search did not start, and ans stays MinValue.
                 if (aFileFindHandle != 0)
@@ -911,15 +927,17 @@ namespace DeviceLib.FendatorSmart
 
                     // Converted back from the 1900 and 0-based offsets. If no record was written
                     // into recFile, its zero day makes the DateTime constructor throw and the
-                    // catch returns MinValue.
+                    // catch returns MinValue; the search is closed either way.
                     ans = new DateTime(recFile.stopTime.year + 1900, recFile.stopTime.month + 1, recFile.stopTime.mday, recFile.stopTime.hour, recFile.stopTime.minute, recFile.stopTime.second);
                 }
-
-                SASMSDKCS.NET_SDK_FindClose(aFileFindHandle);
             }
             catch (Exception)
             {
                 //ignored
+            }
+            finally
+            {
+                SASMSDKCS.NET_SDK_FindClose(aFileFindHandle);
             }
             return ans;
         }
@@ -992,7 +1010,7 @@ namespace DeviceLib.FendatorSmart
 
                 while (retriesDownload > 0)
                 {
-                    Int32 aFileHandle = (Int32)SASMSDKCS.NET_SDK_GetFileByTimeEx(this.LoginId, aChannel, ref st, ref et, aTemporaryFileName, false, false, new SASMSDKCS.BACKUP_DATA_CALLBACK(this.BackupDataCallBack), (IntPtr)0);
+                    Int32 aFileHandle = (Int32)SASMSDKCS.NET_SDK_GetFileByTimeEx(this.LoginId, aChannel, ref st, ref et, aTemporaryFileName, false, false, this.theBackupDataCallback, (IntPtr)0);
                     if (aFileHandle != -1)
                     {
                         answ = Tuple.Create(aFileHandle, aTemporaryFileName);
@@ -1059,7 +1077,7 @@ namespace DeviceLib.FendatorSmart
         /// the live handle as an int with the file name, or -1 with the path plus DEF_FILE_EXT. The
         /// main stream is tried first, and the sub stream only when the main stream returns handle
         /// 0. As with downloads, aChannel is the caller's 1-based number mapped through
-        /// InternalChannel.
+        /// InternalChannel. A live play whose saving does not start is stopped again.
         /// </summary>
         public override Tuple<int, string> StartLiveVideoSave(int aChannel, string aFilePath, bool anAddExtension)
         {
@@ -1084,6 +1102,10 @@ namespace DeviceLib.FendatorSmart
                 if (lrealHandle != 0 && SASMSDKCS.NET_SDK_SaveLiveData(lrealHandle, aTemporaryFileName))
                 {
                     answ = new Tuple<int, string>(Convert.ToInt32(lrealHandle), aTemporaryFileName);
+                }
+                else if (lrealHandle != 0)
+                {
+                    SASMSDKCS.NET_SDK_StopLivePlay(lrealHandle);
                 }
             }
             catch (Exception)
@@ -1112,14 +1134,15 @@ namespace DeviceLib.FendatorSmart
         }
 
         /// <summary>
-        /// Takes the ID returned by StartLiveVideoSave; the SDK result and any exception are
-        /// discarded, so the caller gets no confirmation.
+        /// Takes the ID returned by StartLiveVideoSave and stops the saving, then the live play; the
+        /// SDK results and any exception are discarded, so the caller gets no confirmation.
         /// </summary>
         public override void StopLiveVideoSave(int aLiveVideoId)
         {
             try
             {
                 SASMSDKCS.NET_SDK_StopSaveLiveData(aLiveVideoId);
+                SASMSDKCS.NET_SDK_StopLivePlay(aLiveVideoId);
             }
             catch (Exception)
             {

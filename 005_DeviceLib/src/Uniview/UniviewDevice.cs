@@ -47,6 +47,10 @@ namespace DeviceLib.Uniview
         /// no managed reference could be garbage collected while the SDK still calls it.
         /// </summary>
         private UNNetSDKCS.NETDEV_AlarmMessCallBack_PF_V30 theAlarmCallBack_v30;
+        /// <summary>
+        /// The cloud account session of a cloud login, logged out by Disconnect.
+        /// </summary>
+        private IntPtr theCloudHandle;
 
         /// <summary>
         /// Starts with no session (LoginId -1), an unknown status and theMissingDisks at -1.
@@ -107,6 +111,8 @@ namespace DeviceLib.Uniview
                 // counts the device's current faults from zero instead of adding to an earlier
                 // count.
                 this.theMissingDisks = 0;
+                // Disconnect cleared the vendor.
+                this.DevVendor = DeviceVendor.UNIVIEW;
 
                 // A username that parses as an email address selects the cloud branch, where
                 // Address is compared with cloud device names instead of being dialled as a host.
@@ -185,6 +191,7 @@ namespace DeviceLib.Uniview
                         catch (Exception)
                         {
                         }
+                        Marshal.FreeHGlobal(stVideoInCapList);
 
                         UNNetSDKCS.NETDEV_ALARM_INPUT_LIST_S alarmInputList = new UNNetSDKCS.NETDEV_ALARM_INPUT_LIST_S();
                         // dwSize, not the 64-entry capacity, is what the code reads as the number
@@ -242,9 +249,10 @@ namespace DeviceLib.Uniview
                     try
                     {
                         IsCloud = true;
-                        // This is the cloud account session handle. It is copied into EzDeviceInfo
-                        // and then overwritten by the device handle.
+                        // This is the cloud account session handle. It is kept in theCloudHandle,
+                        // copied into EzDeviceInfo and then overwritten by the device handle.
                         this.theDevHandle = UNNetSDKCS.NETDEV_LoginCloud(this.EZ_CLOUD_URL, this.Username, this.Password);
+                        this.theCloudHandle = this.theDevHandle;
                         if (this.theDevHandle != IntPtr.Zero)
                         {
                             IntPtr	lpCloudDevListHandle = UNNetSDKCS.NETDEV_FindCloudDevListEx(this.theDevHandle);
@@ -315,6 +323,7 @@ namespace DeviceLib.Uniview
                                         IntPtr stVideoInCapList = (IntPtr)0;
                                         stVideoInCapList = Marshal.AllocHGlobal(32 * Marshal.SizeOf(typeof(UNNetSDKCS.NETDEV_VIDEO_CHL_DETAIL_INFO_S)));
                                         UNNetSDKCS.NETDEV_QueryVideoChlDetailList(this.theDevHandle, ref pulNumOfChl, stVideoInCapList);
+                                        Marshal.FreeHGlobal(stVideoInCapList);
 
                                         UNNetSDKCS.NETDEV_ALARM_INPUT_LIST_S alarmInputList = new UNNetSDKCS.NETDEV_ALARM_INPUT_LIST_S();
                                         alarmInputList.astAlarmInputInfo = new UNNetSDKCS.NETDEV_ALARM_INPUT_INFO_S[64];
@@ -508,10 +517,16 @@ namespace DeviceLib.Uniview
                             UNNetSDKCS.NETDEV_FindCloseCloudDevListEx(lpCloudDevListHandle);
                             UNNetSDKCS.NETDEV_Logout(LoginHandle);
                         }
+                        else
+                        {
+                            UNNetSDKCS.NETDEV_Logout(LoginHandle);
+                        }
                     }
                     else
                     {
                         UpdateStatus(UNNetSDKCS.NETDEV_GetLastError());
+                        // The level UpdateStatus set stands; the one read above is stale.
+                        aConnLevel = this.ConnLevel;
                     }
                 }
                 catch (Exception)
@@ -686,9 +701,9 @@ namespace DeviceLib.Uniview
                     }
                     else if (this.theMissingDisks > missingDisks)
                     {
-                        // A fall loops ii from old minus new up to old minus one; for example,
-                        // going from 3 to 1 runs ii = 2 only and reports entry 3 with flag false.
-                        for (int ii = this.theMissingDisks - missingDisks; ii < this.theMissingDisks; ii++)
+                        // A fall loops ii from new up to old minus one; for example, going from 3
+                        // to 1 runs ii = 1 and 2 and reports entries 2 and 3 with flag false.
+                        for (int ii = missingDisks; ii < this.theMissingDisks; ii++)
                         {
                             anOutput.Add(new Tuple<int, bool, int>(ii + 1, false, 0));
                         }
@@ -971,8 +986,8 @@ namespace DeviceLib.Uniview
                     Array.Copy(this.theChannelVLossStatus, channelStatus, this.theChannelVLossStatus.Length);
 
                     channelStatus[anAlarmInfo.dwChannelID] = (byte)(((anAlarmInfo.dwAlarmType == (int)UNNetSDKCS.NETDEV_ALARM_EVENT_TYPE_E.NETDEV_EVENT_ALARM_VIDEO_LOST_START) ||
-								(anAlarmInfo.dwAlarmType == (int)UNNetSDKCS.NETDEV_ALARM_EVENT_TYPE_E.NETDEV_EVENT_ALARM_NO_VIDEO_RESOURCE_END) ||
-								(anAlarmInfo.dwAlarmType == (int)UNNetSDKCS.NETDEV_ALARM_EVENT_TYPE_E.NETDEV_EVENT_ALARM_WEAK_VIDEO_RESOURCE_END)) ? 1 : 0);
+								(anAlarmInfo.dwAlarmType == (int)UNNetSDKCS.NETDEV_ALARM_EVENT_TYPE_E.NETDEV_EVENT_ALARM_NO_VIDEO_RESOURCE_START) ||
+								(anAlarmInfo.dwAlarmType == (int)UNNetSDKCS.NETDEV_ALARM_EVENT_TYPE_E.NETDEV_EVENT_ALARM_WEAK_VIDEO_RESOURCE_START)) ? 1 : 0);
 
                     List<Tuple<int, bool, int>> changeset = this.CalculateVideoLossChangesetEx(this.theChannelVLossStatus, channelStatus, 0);
 
@@ -1108,7 +1123,8 @@ namespace DeviceLib.Uniview
         }
 
         /// <summary>
-        /// Logs out only when a session exists, and resets the session fields whether or not the
+        /// Logs out, the cloud account session of a cloud login included, only when a session
+        /// exists, and resets the session fields whether or not the
         /// logout call succeeded. The return value reports the SDK logout result. DevVendor becomes
         /// the enum's default value.
         /// </summary>
@@ -1120,10 +1136,13 @@ namespace DeviceLib.Uniview
                 try
                 {
                     output = (UNNetSDKCS.NETDEV_Logout(this.theDevHandle) == 1);
+                    if (this.theCloudHandle != IntPtr.Zero)
+                        UNNetSDKCS.NETDEV_Logout(this.theCloudHandle);
                 }
                 catch (Exception)
                 {
                 }
+                this.theCloudHandle = IntPtr.Zero;
 
                 this.LoginId = -1;
                 this.Status = DeviceStatus.UNKNOWN_DEVICE;
@@ -1380,6 +1399,10 @@ namespace DeviceLib.Uniview
                 {
                     output = new Tuple<int, string>(lpRealPlayHandle.ToInt32(), string.Format("{0}{1}", aFilePath, DEF_FILE_EXT));
                 }
+                else
+                {
+                    UNNetSDKCS.NETDEV_StopRealPlay(lpRealPlayHandle);
+                }
             }
             catch (Exception)
             {
@@ -1406,9 +1429,9 @@ namespace DeviceLib.Uniview
                 {
                     System.IO.File.Delete(filepath);
 
-                    // IndexOf finds the first dot anywhere in the path, including in folder names;
-                    // for example, C:\rec\cam1.mp4 falls back to C:\rec\cam1.temp.
-                    int index = filepath.IndexOf('.');
+                    // LastIndexOf finds the extension's dot, so a dot in a folder name is kept;
+                    // for example, C:\rec.1\cam1.mp4 falls back to C:\rec.1\cam1.temp.
+                    int index = filepath.LastIndexOf('.');
                     string string1 = filepath.Substring(0, index);
                     string string2 = string.Format("{0}.temp", string1);
                     if (System.IO.File.Exists(string2) && (System.IO.File.ReadAllBytes(string2).Length != 0))

@@ -104,11 +104,19 @@ namespace TorraTra.Tests.DeviceLib {
         }
 
         [Fact]
-        public void CreateDevice_RefusesAWrongPasswordAndGivesUnknownForNoDevice() {
+        public async Task CreateDevice_RefusesAWrongPasswordAndGivesUnknownForNoDevice() {
             Assert.Equal(Device.DeviceStatus.WRONG_CREDENTIALS, DeviceManager.CreateDevice(Stand.Host, Stand.FendatorPort, "admin", "bad", 554).Status);
             Assert.Equal(Device.DeviceStatus.WRONG_CREDENTIALS, DeviceManager.CreateDevice(Stand.Host, Stand.XSecurityPort, "admin", "bad", 554).Status);
-            Assert.IsType<UnknownDevice>(DeviceManager.CreateDevice(Stand.Host, 1, "admin", "uni", 554));
+            Device anUnknown = DeviceManager.CreateDevice(Stand.Host, 1, "admin", "uni", 554);
+            Assert.IsType<UnknownDevice>(anUnknown);
+            Task<Tuple<int, string>> aDownload = anUnknown.DownloadVideoAsync(1, DateTime.Now, DateTime.Now, "clip", false, 1, 554, 0);
+            Assert.Same(aDownload, await Task.WhenAny(aDownload, Task.Delay(2000)));
+            Assert.Null(aDownload.Result);
+            // With no vendor enabled nothing is probed.
+            DeviceManager.Init(new List<bool> { false, false, false, false, false, false });
+            Assert.IsType<UnknownDevice>(DeviceManager.CreateDevice(Stand.Host, Stand.FendatorPort, "admin", "fen", 554));
         }
+
 
         [Fact]
         public void Alarm_ReachesFendatorAndXSecurityThroughTheManager() {
@@ -183,6 +191,50 @@ namespace TorraTra.Tests.DeviceLib {
             Assert.Contains("connection", aGot);
             Assert.True(aDevice.Disarm());
             aDevice.Disconnect();
+        }
+
+        [Fact]
+        public void Britelio_CameraInputTakesTheSameSlotPushedAndPolled() {
+            Stand.StubXO_SetDevice(Stand.Host, Stand.BritelioPort, "1", "brit", 8, 2, 1, 1);
+            Device aDevice = DeviceManager.CreateDevice(Stand.Host, Stand.BritelioPort, "1", "brit", 554);
+            var aAlarms = new List<List<Tuple<int, bool, int>>>();
+            aDevice.AlarmEvent += (s, e, id) => aAlarms.Add(e.Changeset);
+            try {
+                Assert.True(aDevice.Arm());
+                // Input 0 of the first camera lies after the two USB inputs.
+                Stand.StubXO_SetPageBit(1038, 1);
+                Assert.Equal(new[] { Tuple.Create(3, true, 1038) }, Assert.Single(aAlarms));
+                // The polling reads the same input into the same slot and raises nothing more.
+                aDevice.CheckStatus();
+                Assert.Single(aAlarms);
+            } finally {
+                aDevice.Disconnect();
+            }
+        }
+
+        [Fact]
+        public async Task Britelio_DownloadsAfterAReconnectWithAMultiDigitUserOnceFailedDownloadsHaveGivenBack() {
+            Stand.StubXO_SetDevice(Stand.Host, Stand.BritelioPort, "12", "brit", 2, 2, 1, 1);
+            Device aDevice = DeviceManager.CreateDevice(Stand.Host, Stand.BritelioPort, "12", "brit", 554);
+            Assert.Equal(Device.DeviceStatus.EVERYTHING_OK, aDevice.Status);
+            aDevice.Disconnect();
+            aDevice.Connect();
+            string aPath = System.IO.Path.GetTempPath() + "\\clip" + Guid.NewGuid().ToString("N");
+            DateTime anEnd = DateTime.Now.AddSeconds(-20);
+            Task<int> aRun = Task.Run(async () => {
+                // More failed downloads (no such channel) than the device has permits.
+                for (int i = 0; i < 33; i++)
+                    Assert.Equal(-1, (await aDevice.DownloadVideoAsync(99, anEnd.AddSeconds(-10), anEnd, aPath, false, 1, 554, 0)).Item1);
+                return (await aDevice.DownloadVideoAsync(1, anEnd.AddSeconds(-10), anEnd, aPath, false, 1, 554, 0)).Item1;
+            });
+            try {
+                Assert.Same(aRun, await Task.WhenAny(aRun, Task.Delay(15000)));
+                Assert.InRange(aRun.Result, 0, 31);
+                Assert.True(await global::TorraTra.Tests.TorraTra.ServerTests.Eventually(() => aDevice.GetDownloadProgress(aRun.Result, anEnd, anEnd) == 100));
+                aDevice.StopDownload(aRun.Result, "");
+            } finally {
+                aDevice.Disconnect();
+            }
         }
     }
 }

@@ -84,8 +84,8 @@ namespace TorraTra.Tests.TorraTra {
         }
 
         [Fact]
-        public void ExportOverwritesAnExistingFile() {
-            string aSaved = Globals.CFG_BASEDIR + "\\enc_device.cfg";
+        public void ExportOverwritesAnExistingFileAndReportsAFailure() {
+            string aSaved = Globals.ENCRYPT_DEVICE_CFG;
             bool aHadSaved = File.Exists(aSaved);
             if (!aHadSaved)
                 File.WriteAllBytes(aSaved, new byte[] { 1, 2, 3 });
@@ -95,6 +95,8 @@ namespace TorraTra.Tests.TorraTra {
                 ImportExportManager.DeviceListToSdmFile(aPath);
                 using var aZip = System.IO.Compression.ZipFile.OpenRead(aPath);
                 Assert.Equal("enc_device.cfg", Assert.Single(aZip.Entries).Name);
+                // A place that cannot be written reaches the caller, which reports it.
+                Assert.ThrowsAny<IOException>(() => ImportExportManager.DeviceListToSdmFile(Path.Combine(aPath + "_missing", "devices.sdm")));
             } finally {
                 if (!aHadSaved)
                     File.Delete(aSaved);
