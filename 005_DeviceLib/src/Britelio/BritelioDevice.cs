@@ -638,12 +638,12 @@ namespace DeviceLib.Britelio
             // the comparison below works on that partial list.
             List<Tuple<int, bool, int>> hddChangeset = new List<Tuple<int, bool, int>>();
             // First branch: fewer inactive disks than slots. tmp is the slot count minus the
-            // reported disks, and theMissingDisks moves to tmp. For example, with 4 slots, 2
+            // reported disks, never below 0, and theMissingDisks moves to tmp. For example, with 4 slots, 2
             // reported disks and theMissingDisks 0, tmp is 2, so disks 3 and 4 get flag true and
             // theMissingDisks becomes 2.
             if (theDiskErrorStatus.Length > diskStatus_new.Count(x => x.Item2 == 1))
             {
-                int tmp = theDiskErrorStatus.Length - diskStatus_new.Count;
+                int tmp = Math.Max(0, theDiskErrorStatus.Length - diskStatus_new.Count);
                 if (this.theMissingDisks < tmp)
                 {
                     for (int i = diskStatus_new.Count; i < theDiskErrorStatus.Length - theMissingDisks; i++)

@@ -26,6 +26,8 @@ namespace TorraTra.Tests.DeviceLib {
         public static extern void StubXO_SetDevice(string ip, uint port, string user, string pass, int cams, int inputs, int relays, int disks);
         [DllImport("britelio\\AdproXOaSDK.dll")]
         public static extern void StubXO_SetPageBit(uint bit, byte status);
+        [DllImport("britelio\\AdproXOaSDK.dll")]
+        public static extern void StubXO_SetDiskFailed(int disk, int failed);
 
         /// <summary>One device on each vendor's stand-in, all at this machine on their own ports.</summary>
         public static void Devices() {
@@ -208,6 +210,29 @@ namespace TorraTra.Tests.DeviceLib {
                 aDevice.CheckStatus();
                 Assert.Single(aAlarms);
             } finally {
+                aDevice.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void Britelio_ComingBackOnlineCountsOnlyAbsentDisksAsMissing() {
+            Stand.StubXO_SetDevice(Stand.Host, Stand.BritelioPort, "1", "brit", 2, 2, 1, 2);
+            Device aDevice = DeviceManager.CreateDevice(Stand.Host, Stand.BritelioPort, "1", "brit", 554);
+            var aDiskEvents = new List<List<Tuple<int, bool, int>>>();
+            aDevice.HardDiskEvent += (s, e) => aDiskEvents.Add(e.Changeset);
+            try {
+                Assert.True(aDevice.Arm());
+                // Both disks are there each time; the second time one of them has failed.
+                for (int i = 0; i < 2; i++) {
+                    Stand.StubXO_SetPageBit(508, 1);
+                    Assert.False(aDevice.CheckConnectivity());
+                    Stand.StubXO_SetPageBit(508, 0);
+                    Assert.True(aDevice.CheckConnectivity());
+                    Stand.StubXO_SetDiskFailed(1, 1);
+                }
+                Assert.Empty(aDiskEvents);
+            } finally {
+                Stand.StubXO_SetDiskFailed(1, 0);
                 aDevice.Disconnect();
             }
         }
