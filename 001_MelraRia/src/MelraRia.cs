@@ -84,7 +84,7 @@ namespace MelraRia
         /// Arrives as the first argument of OpenSDK_DataCallBack and tells the handler how to treat
         /// the accompanying pointer and length.
         /// </summary>
-        public enum CallBackDateType
+        public enum CallBackDataType
         {
             NET_DVR_SYSHEAD = 0,
             NET_DVR_STREAMDATA = 1,
@@ -295,12 +295,12 @@ namespace MelraRia
         public static extern int OpenSDK_SetDataCallBack(IntPtr sessionId, OpenSDK_DataCallBack pDataCallBack, String pUser);
 
         /// <summary>
-        /// dateContent points to dataLen bytes owned by the library. To keep the bytes, copy them
+        /// dataContent points to dataLen bytes owned by the library. To keep the bytes, copy them
         /// with Marshal.Copy inside the handler.
         /// </summary>
         public delegate void OpenSDK_DataCallBack(
-            CallBackDateType dateType,
-            IntPtr dateContent,
+            CallBackDataType dataType,
+            IntPtr dataContent,
             int dataLen,
              String pUser);
 

@@ -211,13 +211,13 @@ namespace DeviceLib.Ezviz
         /// Stream data is appended to the recording named by aUser, the recording's id; the end of
         /// the data closes it.
         /// </summary>
-        private void DataCallBack(MelraRia.MelraRia.CallBackDateType aType, IntPtr aData, int aLength, string aUser)
+        private void DataCallBack(MelraRia.MelraRia.CallBackDataType aType, IntPtr aData, int aLength, string aUser)
         {
             int anId = int.Parse(aUser);
             FileStream aFile;
             if (!this.theRecordings.TryGetValue(anId, out aFile))
                 return;
-            if (aType == MelraRia.MelraRia.CallBackDateType.NET_DVR_RECV_END)
+            if (aType == MelraRia.MelraRia.CallBackDataType.NET_DVR_RECV_END)
             {
                 this.theFinished[anId] = true;
                 aFile.Dispose();
