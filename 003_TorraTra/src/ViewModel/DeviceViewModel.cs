@@ -1322,14 +1322,14 @@ namespace TorraTra.ViewModel
                     {
                         if (ezvizDeviceInfo[k].deviceId != anId)
                         {
-                            eZVIZDevices.Add(new DeviceViewModel(theDevice.AccessTokenStr, ezvizDeviceInfo[k - 1].deviceName, ezvizDeviceInfo[k - 1].deviceId, ezvizDeviceInfo[k - 1].deviceSerial, (int)ezvizDeviceInfo[k - 1].isShared, theDevice.SessionIdStr, ""));
+                            eZVIZDevices.Add(new DeviceViewModel(theDevice.AccessTokenStr, ezvizDeviceInfo[k - 1].deviceName, ezvizDeviceInfo[k - 1].deviceId, ezvizDeviceInfo[k - 1].deviceSerial, ezvizDeviceInfo[k - 1].isShared, theDevice.SessionIdStr, ""));
                             anId = ezvizDeviceInfo[k].deviceId;
                         }
                     }
                     // The final run never meets a change of id inside the loop, so its last entry
                     // is added here; an empty list skips the whole block and returns an empty
                     // result.
-                    eZVIZDevices.Add(new DeviceViewModel(theDevice.AccessTokenStr, ezvizDeviceInfo[ezvizDeviceInfo.Count-1].deviceName, ezvizDeviceInfo[ezvizDeviceInfo.Count - 1].deviceId, ezvizDeviceInfo[ezvizDeviceInfo.Count - 1].deviceSerial, (int)ezvizDeviceInfo[ezvizDeviceInfo.Count - 1].isShared, theDevice.SessionIdStr, "")); 
+                    eZVIZDevices.Add(new DeviceViewModel(theDevice.AccessTokenStr, ezvizDeviceInfo[ezvizDeviceInfo.Count-1].deviceName, ezvizDeviceInfo[ezvizDeviceInfo.Count - 1].deviceId, ezvizDeviceInfo[ezvizDeviceInfo.Count - 1].deviceSerial, ezvizDeviceInfo[ezvizDeviceInfo.Count - 1].isShared, theDevice.SessionIdStr, "")); 
                 }
             }
             catch (Exception ex)
