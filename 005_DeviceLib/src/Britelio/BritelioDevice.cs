@@ -321,16 +321,16 @@ namespace DeviceLib.Britelio
                             // Seeded with 99 rather than 0, so a slot starts out unequal to a
                             // reading of 0 or 1.
                             for (int i = 0; i < theAlarmInStatus.Length; i++)
-                                theAlarmInStatus[i] = 99;
+                                theAlarmInStatus[i] = UNKNOWN_STATUS;
 
                             for (int i = 0; i < theDiskErrorStatus.Length; i++)
-                                theDiskErrorStatus[i] = 99;
+                                theDiskErrorStatus[i] = UNKNOWN_STATUS;
 
                             for (int i = 0; i < theChannelVLossStatus.Length; i++)
                             {
-                                theChannelVLossStatus[i] = 99;
-                                theChannelVMaskingStatus[i] = 99;
-                                theChannelMDStatus[i] = 99;
+                                theChannelVLossStatus[i] = UNKNOWN_STATUS;
+                                theChannelVMaskingStatus[i] = UNKNOWN_STATUS;
+                                theChannelMDStatus[i] = UNKNOWN_STATUS;
                             }
 
                             // create map of non-skipped channels for accurate mapping to sdk commands

@@ -531,17 +531,17 @@ namespace DeviceLib.FendatorSmart
                     // writes, so no slot begins equal to a real reading.
                     for (int i = 0; i < this.theAlarmInStatus.Length; i++)
                     {
-                        this.theAlarmInStatus[i] = 99;
+                        this.theAlarmInStatus[i] = UNKNOWN_STATUS;
                     }
                     for (int i = 0; i < this.theDiskErrorStatus.Length; i++)
                     {
-                        this.theDiskErrorStatus[i] = 99;
+                        this.theDiskErrorStatus[i] = UNKNOWN_STATUS;
                     }
                     for (int i = 0; i < this.theChannelVLossStatus.Length; i++)
                     {
-                        this.theChannelVLossStatus[i] = 99;
-                        this.theChannelVMaskingStatus[i] = 99;
-                        this.theChannelMDStatus[i] = 99;
+                        this.theChannelVLossStatus[i] = UNKNOWN_STATUS;
+                        this.theChannelVMaskingStatus[i] = UNKNOWN_STATUS;
+                        this.theChannelMDStatus[i] = UNKNOWN_STATUS;
                     }
 
                     // Maps the 1-based channel numbers callers use to 0-based SDK channels; slot 0

@@ -227,17 +227,17 @@ namespace DeviceLib.Uniview
                         // value.
                         for (int ii = 0; ii < theAlarmInStatus.Length; ii++)
                         {
-                            this.theAlarmInStatus[ii] = 99;
+                            this.theAlarmInStatus[ii] = UNKNOWN_STATUS;
                         }
                         for (int ii = 0; ii < theDiskErrorStatus.Length; ii++)
                         {
-                            this.theDiskErrorStatus[ii] = 99;
+                            this.theDiskErrorStatus[ii] = UNKNOWN_STATUS;
                         }
                         for (int ii = 0; ii < theChannelVLossStatus.Length; ii++)
                         {
-                            this.theChannelVLossStatus[ii] = 99;
-                            this.theChannelVMaskingStatus[ii] = 99;
-                            this.theChannelMDStatus[ii] = 99;
+                            this.theChannelVLossStatus[ii] = UNKNOWN_STATUS;
+                            this.theChannelVMaskingStatus[ii] = UNKNOWN_STATUS;
+                            this.theChannelMDStatus[ii] = UNKNOWN_STATUS;
                         }
                     }
                 }
@@ -345,17 +345,17 @@ namespace DeviceLib.Uniview
 
                                         for (int ii = 0; ii < theAlarmInStatus.Length; ii++)
                                         {
-                                            this.theAlarmInStatus[ii] = 99;
+                                            this.theAlarmInStatus[ii] = UNKNOWN_STATUS;
                                         }
                                         for (int ii = 0; ii < theDiskErrorStatus.Length; ii++)
                                         {
-                                            this.theDiskErrorStatus[ii] = 99;
+                                            this.theDiskErrorStatus[ii] = UNKNOWN_STATUS;
                                         }
                                         for (int ii = 0; ii < 256; ii++)
                                         {
-                                            this.theChannelVLossStatus[ii] = 99;
-                                            this.theChannelVMaskingStatus[ii] = 99;
-                                            this.theChannelMDStatus[ii] = 99;
+                                            this.theChannelVLossStatus[ii] = UNKNOWN_STATUS;
+                                            this.theChannelVMaskingStatus[ii] = UNKNOWN_STATUS;
+                                            this.theChannelMDStatus[ii] = UNKNOWN_STATUS;
                                         }
 
                                         // Stops at the first matching name, so later entries with
