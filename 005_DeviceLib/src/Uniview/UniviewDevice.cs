@@ -145,7 +145,7 @@ namespace DeviceLib.Uniview
                         // LoginId is the handle narrowed to an int. Arm, Disarm, Disconnect and
                         // Connect treat -1 as no session, and the callback registration below
                         // rebuilds an IntPtr from this value.
-                        this.LoginId = ((IntPtr)this.theDevHandle).ToInt32();
+                        this.LoginId = this.theDevHandle.ToInt32();
                         UpdateStatus(0);
                     }
                     else
@@ -293,7 +293,7 @@ namespace DeviceLib.Uniview
                                         this.theDevHandle = devInfo.m_lpDevHandle;
                                         if (this.theDevHandle != IntPtr.Zero)
                                         {
-                                            this.LoginId = ((IntPtr)this.theDevHandle).ToInt32();
+                                            this.LoginId = this.theDevHandle.ToInt32();
                                             UpdateStatus(0);
                                         }
                                         else
