@@ -637,30 +637,30 @@ namespace DeviceLib.Britelio
             // If parsing threw, diskStatus_new holds only the entries read before the failure, and
             // the comparison below works on that partial list.
             List<Tuple<int, bool, int>> hddChangeset = new List<Tuple<int, bool, int>>();
-            // First branch: fewer inactive disks than slots. tmp is the slot count minus the
-            // reported disks, never below 0, and theMissingDisks moves to tmp. For example, with 4 slots, 2
-            // reported disks and theMissingDisks 0, tmp is 2, so disks 3 and 4 get flag true and
-            // theMissingDisks becomes 2.
+            // First branch: fewer inactive disks than slots. missingDisks is the slot count
+            // minus the reported disks, never below 0, and theMissingDisks moves to missingDisks.
+            // For example, with 4 slots, 2 reported disks and theMissingDisks 0, missingDisks is 2,
+            // so disks 3 and 4 get flag true and theMissingDisks becomes 2.
             if (theDiskErrorStatus.Length > diskStatus_new.Count(x => x.Item2 == 1))
             {
-                int tmp = Math.Max(0, theDiskErrorStatus.Length - diskStatus_new.Count);
-                if (this.theMissingDisks < tmp)
+                int missingDisks = Math.Max(0, theDiskErrorStatus.Length - diskStatus_new.Count);
+                if (this.theMissingDisks < missingDisks)
                 {
                     for (int i = diskStatus_new.Count; i < theDiskErrorStatus.Length - theMissingDisks; i++)
                     {
                         hddChangeset.Add(new Tuple<int, bool, int>(i + 1, true, 0));
                     }
-                    this.theMissingDisks = tmp;
+                    this.theMissingDisks = missingDisks;
                 }
-                else if (this.theMissingDisks > tmp)
+                else if (this.theMissingDisks > missingDisks)
                 {
                     // When the count falls, the slots between the old and new missing counts get
                     // flag false.
-                    for (int i = theDiskErrorStatus.Length - theMissingDisks; i < theDiskErrorStatus.Length - tmp; i++)
+                    for (int i = theDiskErrorStatus.Length - theMissingDisks; i < theDiskErrorStatus.Length - missingDisks; i++)
                     {
                         hddChangeset.Add(new Tuple<int, bool, int>(i + 1, false, 0));
                     }
-                    this.theMissingDisks = tmp;
+                    this.theMissingDisks = missingDisks;
                 }
             }
             else if (theDiskErrorStatus.Length < diskStatus_new.Count)
@@ -776,74 +776,74 @@ namespace DeviceLib.Britelio
                                 alarmBuff[i] = pageBuffer[(int)BritelioPageMatrix.USBIO_MODULE_0[i]];
                             }
 
-                            bool tmp = false;
+                            bool inputActive = false;
                             // The slot for camera input 0 becomes 1 when any page byte listed in
                             // CAMERA_INPUT_0 equals 1.
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_0)
                             {
                                 int index = (int)item;
-                                tmp |= pageBuffer[index] == 1;
+                                inputActive |= pageBuffer[index] == 1;
                             }
                             // The eight writes need NumIpAlarmInputs of at least 8; otherwise one
                             // of them falls outside the buffer and the catch drops this whole
                             // alarm pass.
-                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs] = Convert.ToByte(tmp);
+                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs] = Convert.ToByte(inputActive);
 
-                            tmp = false;
+                            inputActive = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_1)
                             {
                                 int index = (int)item;
-                                tmp |= pageBuffer[index] == 1;
+                                inputActive |= pageBuffer[index] == 1;
                             }
-                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 1] = Convert.ToByte(tmp);
+                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 1] = Convert.ToByte(inputActive);
 
-                            tmp = false;
+                            inputActive = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_2)
                             {
                                 int index = (int)item;
-                                tmp |= pageBuffer[index] == 1;
+                                inputActive |= pageBuffer[index] == 1;
                             }
-                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 2] = Convert.ToByte(tmp);
+                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 2] = Convert.ToByte(inputActive);
 
-                            tmp = false;
+                            inputActive = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_3)
                             {
                                 int index = (int)item;
-                                tmp |= pageBuffer[index] == 1;
+                                inputActive |= pageBuffer[index] == 1;
                             }
-                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 3] = Convert.ToByte(tmp);
+                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 3] = Convert.ToByte(inputActive);
 
-                            tmp = false;
+                            inputActive = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_4)
                             {
                                 int index = (int)item;
-                                tmp |= pageBuffer[index] == 1;
+                                inputActive |= pageBuffer[index] == 1;
                             }
-                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 4] = Convert.ToByte(tmp);
+                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 4] = Convert.ToByte(inputActive);
 
-                            tmp = false;
+                            inputActive = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_5)
                             {
                                 int index = (int)item;
-                                tmp |= pageBuffer[index] == 1;
+                                inputActive |= pageBuffer[index] == 1;
                             }
-                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 5] = Convert.ToByte(tmp);
+                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 5] = Convert.ToByte(inputActive);
 
-                            tmp = false;
+                            inputActive = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_6)
                             {
                                 int index = (int)item;
-                                tmp |= pageBuffer[index] == 1;
+                                inputActive |= pageBuffer[index] == 1;
                             }
-                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 6] = Convert.ToByte(tmp);
+                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 6] = Convert.ToByte(inputActive);
 
-                            tmp = false;
+                            inputActive = false;
                             foreach (var item in BritelioPageMatrix.CAMERA_INPUT_7)
                             {
                                 int index = (int)item;
-                                tmp |= pageBuffer[index] == 1;
+                                inputActive |= pageBuffer[index] == 1;
                             }
-                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 7] = Convert.ToByte(tmp);
+                            alarmBuff[alarmBuff.Length - theDeviceInfo.NumIpAlarmInputs + 7] = Convert.ToByte(inputActive);
 
                             // Alarm state is committed and reported only when a slot changed.
                             List<Tuple<int, bool, int>> alarmInChangeset = CalculateChangeset(theAlarmInStatus, alarmBuff, 0);

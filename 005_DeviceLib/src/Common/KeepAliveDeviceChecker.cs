@@ -59,9 +59,9 @@ namespace DeviceLib.Common
                 NetworkStream stream = client.GetStream();
 
                 stream.Write(aData, 0, aData.Length);
-                Byte[] data3 = new Byte[256];
+                Byte[] reply = new Byte[256];
                 // The reply's content is ignored; a read of zero bytes still counts as an answer.
-                stream.Read(data3, 0, data3.Length);
+                stream.Read(reply, 0, reply.Length);
                 stream.Close();
                 client.Close();
             }

@@ -1237,11 +1237,11 @@ namespace DeviceLib.Uniview
                     }
                     // A non-zero handle means the download started. GetDownloadProgress and
                     // StopDownload take its int form.
-                    IntPtr intPtr = UNNetSDKCS.NETDEV_GetFileByTime(theDevHandle, ref stPlayBackInfo, localRecordPath, 0);
+                    IntPtr aFileHandle = UNNetSDKCS.NETDEV_GetFileByTime(theDevHandle, ref stPlayBackInfo, localRecordPath, 0);
 
-                    if (intPtr != IntPtr.Zero)
+                    if (aFileHandle != IntPtr.Zero)
                     {
-                        output = Tuple.Create<int, string>(intPtr.ToInt32(), string.Format("{0}{1}", aFilePath, DEF_FILE_EXT));
+                        output = Tuple.Create<int, string>(aFileHandle.ToInt32(), string.Format("{0}{1}", aFilePath, DEF_FILE_EXT));
                         break;
                     }
                     await Task.Delay(aDownloadAsyncWaiting * 1000);
@@ -1432,11 +1432,11 @@ namespace DeviceLib.Uniview
                     // LastIndexOf finds the extension's dot, so a dot in a folder name is kept;
                     // for example, C:\rec.1\cam1.mp4 falls back to C:\rec.1\cam1.temp.
                     int index = filepath.LastIndexOf('.');
-                    string string1 = filepath.Substring(0, index);
-                    string string2 = string.Format("{0}.temp", string1);
-                    if (System.IO.File.Exists(string2) && (System.IO.File.ReadAllBytes(string2).Length != 0))
+                    string aPathWithoutExtension = filepath.Substring(0, index);
+                    string aTempFilePath = string.Format("{0}.temp", aPathWithoutExtension);
+                    if (System.IO.File.Exists(aTempFilePath) && (System.IO.File.ReadAllBytes(aTempFilePath).Length != 0))
                     {
-                        System.IO.File.Copy(string2, filepath);
+                        System.IO.File.Copy(aTempFilePath, filepath);
                     }
                 }
             }
