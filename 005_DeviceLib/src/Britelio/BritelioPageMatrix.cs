@@ -4,6 +4,7 @@
  * 22 loitering, 24 perimeter), and the USB IO module inputs start at bit 2576.
  */
 using System.Linq;
+using XOSDK;
 
 namespace DeviceLib.Britelio
 {
@@ -29,7 +30,7 @@ namespace DeviceLib.Britelio
         public static readonly uint[] CAMERA_INPUT_7 = CameraBits(21);
         public static readonly uint[] LOITER_EVENT = CameraBits(22);
         public static readonly uint[] PERIMETER = CameraBits(24);
-        public static readonly uint[] USBIO_MODULE_0 = Enumerable.Range(2576, 20).Select(i => (uint)i).ToArray();
+        public static readonly uint[] USBIO_MODULE_0 = Enumerable.Range((int)XOSDKCS.CallbackInfoType.USBIO_MODULE_0_START, 20).Select(i => (uint)i).ToArray();
 
         /// <summary>
         /// The bit at anOffset within each camera's block, camera 0 first.
