@@ -87,28 +87,21 @@ namespace TorraTra.Utils
         {
             SynchronizedObservableCollection<DeviceViewModel> devicesList = [];
 
-            try
+            using StreamReader file = new(aPath);
+            while (!file.EndOfStream)
             {
-                using StreamReader file = new(aPath);
-                while (!file.EndOfStream)
-                {
-                    string[] row = file.ReadLine().Split(';');
-                    devicesList.Add(new(row[0],
-                                        row[1],
-                                        row[2],
-                                        Convert.ToInt32(row[3]),
-                                        row[4],
-                                        row[5],
-                                        "<IMPORTED>",
-                                        string.Empty,
-                                        new PeriodViewModel(0, ViewModel.Periods.PeriodType.Always),
-                                        Convert.ToInt32(row[6]),
-                                        row[7]));
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                string[] row = file.ReadLine().Split(';');
+                devicesList.Add(new(row[0],
+                                    row[1],
+                                    row[2],
+                                    Convert.ToInt32(row[3]),
+                                    row[4],
+                                    row[5],
+                                    "<IMPORTED>",
+                                    string.Empty,
+                                    new PeriodViewModel(0, ViewModel.Periods.PeriodType.Always),
+                                    Convert.ToInt32(row[6]),
+                                    row[7]));
             }
             return devicesList;
         }
